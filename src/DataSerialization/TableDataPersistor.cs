@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+using BrareRio.DatabaseVersioning.Library.Configuration;
+using BrareRio.DatabaseVersioning.Library.Utilities.IO;
+using BrareRio.DatabaseVersioning.Library.Utilities.Xml;
+using BrareRio.Utilities.Contracts;
+
+namespace BrareRio.DatabaseVersioning.Library.DataSerialization
+{
+    /// <summary>
+    /// Reads and writes table data files under the component's Data folder. Metadata files sit
+    /// directly in that folder and records-only files in subfolders.
+    /// </summary>
+    internal sealed class TableDataPersistor
+    {
+        private readonly ProjectConfiguration Configuration;
+        private readonly string FileExtension;
+        private readonly TableDataPersistorFileType FileType;
+        private const string Extension = "xml";
+        private const string JSON_Extension = "json";
+        private const string DataDirectoryName = "Data";
+
+        /// <summary>
+        /// The file type decides the extension that is searched for and written, so XML and JSON
+        /// files are never loaded together.
+        /// </summary>
+        public TableDataPersistor(ProjectConfiguration configuration, TableDataPersistorFileType fileType = TableDataPersistorFileType.JSON)
+        {
+            this.Configuration = configuration;
+            this.FileType = fileType;
+            if (this.FileType == TableDataPersistorFileType.XML)
+            {
+                FileExtension = Extension;
+            }
+            else
+            {
+                FileExtension = JSON_Extension;
+            }
+        }
+
+        private string DataDirectory
+        {
+            get
+            {
+                return GetDataDirectory(this.Configuration);
+            }
+        }
+
+        #region load
+
+        /// <exception cref="InvalidDataException">There is missing data.</exception>
+        public IEnumerable<TableDataSerializer> Load(LoadOptions options)
+        {
+            var combined = new Dictionary<string, TableDataSerializer>();
+
+            IEnumerable<string> files = GetFiles();
+            // Turned into a list so that Except below works on a fixed snapshot.
+            IEnumerable<string> dataInRoot = GetFiles(false).ToList();
+            // Nested files are merged after all root files are loaded, because they need the
+            // matching root metadata to be present first.
+            IEnumerable<string> dataInNested = files.Except(dataInRoot);
+
+            foreach (string file in dataInRoot)
+            {
+                TableDataSerializer serializer;
+                if (!TryLoad(file, options, out serializer)) continue;
+
+                // Each table may have only one root file, which holds its metadata.
+                if (combined.ContainsKey(serializer.TableName))
+                    throw new InvalidDataException("Multiple files containing the metadata were found for " + serializer.TableName);
+
+                combined.Add(serializer.TableName, serializer);
+            }
+
+            foreach (string file in dataInNested)
+            {
+                TableDataSerializer serializer;
+                if (!TryLoad(file, options, out serializer)) continue;
+
+                // A nested file whose table has no root file is an error, unless it was already
+                // skipped by TryLoad.
+                if (!combined.ContainsKey(serializer.TableName))
+                    throw new InvalidDataException("The file containing the metadata for the " + serializer.TableName + " is missing");
+
+                // Only the records are taken from nested files; their metadata is ignored.
+                combined[serializer.TableName].Records.AddRange(serializer.Records);
+            }
+
+            return combined.Values;
+        }
+
+        private bool TryLoad(string file, LoadOptions options, out TableDataSerializer serializer)
+        {
+            serializer = Deserialize(file);
+
+            // Install-only tables are left out of upgrade-only loads.
+            if (options.HasFlag(LoadOptions.UpgradeOnly) && serializer.InstallOnly)
+            {
+                serializer = null;
+                return false;
+            }
+
+            // Data files of tables that are no longer configured are skipped instead of failing.
+            TableConfig tableConfig = Configuration.GetTableConfig(serializer.TableName, throwOnNotFound: false);
+            if (tableConfig == null)
+            {
+                serializer = null;
+                return false;
+            }
+
+            return true;
+        }
+
+        private TableDataSerializer Deserialize(string file)
+        {
+            if (this.FileType == TableDataPersistorFileType.JSON)
+            {
+                TableDataSerializer serializer = JsonHelpers.Deserialize<TableDataSerializer>(file);
+                return serializer;
+            }
+
+            TableDataSerializer serializerXml = XmlHelpers.Deserialize<TableDataSerializer>(file);
+            return serializerXml;
+        }
+
+        private void Serialize(TableDataSerializer serializer, string file)
+        {
+            if (this.FileType == TableDataPersistorFileType.JSON)
+            {
+                JsonHelpers.Serialize(serializer, file);
+            }
+            else
+            {
+                XmlHelpers.Serialize(serializer, file);
+            }
+        }
+
+        #endregion
+
+        public void Save(TableDataSerializer table)
+        {
+            this.Save(table, "", "");
+        }
+
+        public void Save(TableDataSerializer table, string basedirectory, string subdirectory)
+        {
+            // Throws DirectoryNotFoundException if the Data folder is missing; subfolders, by
+            // contrast, are created on demand.
+            AssertDataDirectoryExists();
+            // A subfolder is used only when both names are given; otherwise the file goes directly
+            // in the Data folder.
+            if (!string.IsNullOrEmpty(basedirectory) && !string.IsNullOrEmpty(subdirectory))
+            {
+                // The 'subdirectory' and 'basedirectory' can contain characters that are not valid in directory names.
+                basedirectory = DirectoryHelpers.CleanForDirectoryName(basedirectory);
+                subdirectory = DirectoryHelpers.CleanForDirectoryName(subdirectory);
+
+                subdirectory = Path.Combine(basedirectory, subdirectory);
+                CreateSubdirectory(subdirectory);
+            }
+            else
+            {
+                subdirectory = "";
+            }
+
+            var file = GetFilePath(table.TableName, subdirectory);
+            Serialize(table, file);
+        }
+
+        private void CreateSubdirectory(string subdirectory)
+        {
+            if (String.IsNullOrEmpty(subdirectory)) return;
+
+            var rootDirectory = GetDataDirectory(this.Configuration);
+            var propsedSubdirectory = Path.Combine(rootDirectory, subdirectory);
+
+            DirectoryHelpers.CreateIfNotExists(propsedSubdirectory);
+        }
+
+        private string GetFilePath(string table, string subdirectory = "")
+        {
+            bool requiresRename;
+            string sFilePath = DataDirectory;
+            if (!string.IsNullOrWhiteSpace(subdirectory))
+            {
+                sFilePath = Path.Combine(DataDirectory, subdirectory);
+            }
+            // The table name may be changed to form a valid file name. The rename is reported so
+            // that the file can be matched to its table.
+            string file = FileHelpers.GetValidFilePath(table, sFilePath, this.FileExtension, out requiresRename);
+
+            if (requiresRename)
+            {
+                string message = table + " saved as " + Path.GetFileName(file);
+                Configuration.Tracer.Message(message);
+            }
+
+            return file;
+        }
+
+        private IEnumerable<string> GetFiles(bool recursiveSearchFolders = true)
+        {
+            string pattern = FileHelpers.GetPatternByExtension(this.FileExtension);
+            // With no Data folder, Load returns an empty result instead of throwing.
+            if (!Directory.Exists(DataDirectory))
+                return new List<string>();
+
+            var options = recursiveSearchFolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            return Directory.GetFiles(DataDirectory, pattern, options);
+        }
+
+        /// <summary>
+        /// Deletes both XML and JSON data files whatever the type of this instance, then removes
+        /// the subfolders; the Data folder itself is created if it is missing.
+        /// </summary>
+        public static void ClearExisting(ProjectConfiguration configuration)
+        {
+            string directory = GetDataDirectory(configuration);
+            DirectoryHelpers.CreateIfNotExists(directory);
+
+            string pattern = FileHelpers.GetPatternByExtension(Extension);
+            DirectoryHelpers.DeleteFiles(directory, pattern);
+
+            pattern = FileHelpers.GetPatternByExtension(JSON_Extension);
+            DirectoryHelpers.DeleteFiles(directory, pattern);
+
+            DirectoryHelpers.DeleteFolders(directory);
+        }
+
+        public static string GetDataDirectory(ProjectConfiguration configuration)
+        {
+            return Path.Combine(configuration.ComponentPath, DataDirectoryName);
+        }
+
+        private void AssertDataDirectoryExists()
+        {
+            if (Directory.Exists(DataDirectory)) return;
+
+            throw NewDataDirectoryNotFoundException(DataDirectory);
+        }
+
+        private static DirectoryNotFoundException NewDataDirectoryNotFoundException(string directory)
+        {
+            var exception = new DirectoryNotFoundException("Data directory not found.");
+
+            // The path goes in Data instead of the message, so it can be read by callers.
+            exception.Data["Directory"] = directory;
+
+            return exception;
+        }
+    }
+}

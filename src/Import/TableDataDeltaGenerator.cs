@@ -1,0 +1,274 @@
+using BrareRio.DatabaseVersioning.Library.DataSerialization;
+using BrareRio.DatabaseVersioning.Library.Utilities.Data;
+using BrareRio.Utilities.Diagnostics.Tracing;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace BrareRio.DatabaseVersioning.Library.Import
+{
+    /// <summary>
+    /// Builds the insert, update and delete scripts that turn the current table data (TableData)
+    /// into the target data, matching rows by primary key.
+    /// </summary>
+    internal sealed class TableDataDeltaGenerator : TableDataOperation
+    {
+        public TableDataDeltaGenerator(Tracer tracer, DbContext context, TableDataSerializer tableData)
+            : base(tracer, context, tableData)
+        {
+        }
+
+        /// <summary>
+        /// Inserts and updates come from walking the target; deletes come from walking the current
+        /// data, so a row present in both with equal cells adds nothing. Statements are appended to
+        /// the script, and stats count each one.
+        /// </summary>
+        internal TableDataImporterStats Generate(TableDataDeltaScript script, TableDataSerializer target)
+        {
+            TableDataImporterStats stats = new TableDataImporterStats();
+
+            var table = Context.TransactionSchema.GetTableByName(TableData.TableName);
+
+            Record dbRecord;
+            foreach (Record newRecord in target.Records)
+            {
+                if (!TryGetRecordByRecord(TableData, table, newRecord, out dbRecord))
+                {
+                    string sql = CreateInsertStatement(table, newRecord);
+                    script.InsertStatements.Add(sql);
+                    stats.Inserted++;
+                    continue;
+                }
+
+                // A row found by key but differing in any cell becomes one update; a matching row
+                // is skipped.
+                if (!newRecord.Matches(dbRecord))
+                {
+                    string sql = CreateUpdateStatement(table, newRecord, dbRecord);
+                    script.UpdateStatements.Add(sql);
+                    stats.Updated++;
+                    continue;
+                }
+            }
+
+            // dbRecord is only an out slot here; the match found in the target is not used.
+            foreach (Record dbRecord2 in TableData.Records)
+            {
+                if (!TryGetRecordByRecord(target, table, dbRecord2, out dbRecord))
+                {
+                    string sql = CreateDeleteStatement(table, dbRecord2);
+                    script.DeleteStatements.Add(sql);
+                    stats.Deleted++;
+                    continue;
+                }
+            }
+
+            return stats;
+        }
+
+        /// <summary>
+        /// The statement is guarded by IF NOT EXISTS on the primary key, so running the script
+        /// twice does not insert the row twice.
+        /// </summary>
+        private string CreateInsertStatement(BrareRio.DataAccess.Schema.Table table, Record record)
+        {
+            var changedValues = GetChangedValues(record);
+
+            StringBuilder sb = new StringBuilder();
+
+            sb.Append("IF NOT EXISTS ( SELECT * FROM [");
+            sb.Append(TableData.TableName);
+            sb.Append("] WHERE ");
+            int i = 0;
+            foreach (string key in table.PrimaryKeyColumnNames)
+            {
+                // Cell values go into the SQL as they are, so they must already be SQL literals; a
+                // key column missing from Cells throws KeyNotFoundException.
+                string value = record.Cells[key];
+                sb.Append("[" + key + "] = " + value);
+                if (i < table.PrimaryKeyColumnNames.Length - 1)
+                {
+                    sb.Append(" AND ");
+                }
+                i++;
+            }
+            sb.Append(" )");
+
+            sb.AppendLine();
+            sb.Append("BEGIN");
+            sb.AppendLine();
+
+            sb.Append("\tINSERT INTO [");
+            sb.Append(TableData.TableName);
+            sb.Append("] (");
+            i = 0;
+            // Only columns whose value differs from the table default are listed, so the rest fall
+            // back to database defaults. If every column matches its default the list is empty and
+            // the INSERT has empty parentheses.
+            foreach (string key in changedValues.Keys)
+            {
+                sb.Append("[" + key + "]");
+                if (i < changedValues.Keys.Count - 1)
+                {
+                    sb.Append(", ");
+                }
+                i++;
+            }
+            sb.Append(") VALUES (");
+            i = 0;
+            foreach (string key in changedValues.Keys)
+            {
+                sb.Append(changedValues[key]);
+                if (i < changedValues.Keys.Count - 1)
+                {
+                    sb.Append(", ");
+                }
+                i++;
+            }
+            sb.Append(")");
+
+            sb.AppendLine();
+            sb.Append("END");
+
+            return sb.ToString();
+        }
+        
+        /// <summary>
+        /// Returns cells whose value differs from the configured default, sorted by column name so
+        /// the column list and the VALUES list line up. A column with no default compares against
+        /// null, so any non-null value is kept.
+        /// </summary>
+        private IDictionary<string, string> GetChangedValues(Record record)
+        {
+            SortedDictionary<string, string> values = new SortedDictionary<string, string>();
+
+            foreach (string key in record.Cells.Keys)
+            {
+                string value;
+                if (!TryGetDefaultValueByKey(key, out value))
+                {
+                    value = null;
+                }
+
+                if (!string.Equals(value, record.Cells[key]))
+                {
+                    values.Add(key, record.Cells[key]);
+                }
+            }
+
+            return values;
+        }
+
+        private bool TryGetDefaultValueByKey(string key, out string value)
+        {
+            // The first default with an exactly matching key wins; the comparison is ordinal and
+            // case-sensitive.
+            foreach (TableDataDefault tableDataDefault in TableData.Defaults)
+            {
+                if (string.Equals(tableDataDefault.Key, key))
+                {
+                    value = tableDataDefault.Value;
+                    return true;
+                }
+            }
+
+            value = null;
+            return false;
+        }
+
+        /// <summary>
+        /// The SET list holds only the columns that changed, and the WHERE uses the key values of
+        /// fromRecord, the target row. Those equal the database row's keys because the rows were
+        /// matched by key.
+        /// </summary>
+        private string CreateUpdateStatement(BrareRio.DataAccess.Schema.Table table, Record fromRecord, Record toRecord)
+        {
+            // The arguments are swapped on purpose: the database row is passed as "to" so that its
+            // columns drive the comparison.
+            var updatedValues = GetUpdatedValues(toRecord, fromRecord);
+
+            StringBuilder sb = new StringBuilder();
+
+            sb.Append("UPDATE [");
+            sb.Append(TableData.TableName);
+            sb.Append("] SET ");
+
+            int i = 0;
+            foreach (string column in updatedValues.Keys)
+            {
+                sb.Append("[" + column + "] = " + updatedValues[column]);
+                if (i < updatedValues.Keys.Count - 1)
+                {
+                    sb.Append(", ");
+                }
+                i++;
+            }
+
+            sb.Append(" WHERE ");
+            for (int j = 0; j < table.PrimaryKeyColumnNames.Length; j++)
+            {
+                string column = table.PrimaryKeyColumnNames[j];
+                string value = fromRecord.Cells[column];
+                sb.Append("[" + column + "] = " + value);
+                if (j < table.PrimaryKeyColumnNames.Length - 1)
+                {
+                    sb.Append(" AND ");
+                }
+            }
+
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Iterates the keys of toRecord only, so a column that exists only in the other record is
+        /// never compared. Yet the value written comes from toRecord, which the caller supplies as
+        /// the database row.
+        /// </summary>
+        private static SortedDictionary<string, string> GetUpdatedValues(Record toRecord, Record fromRecord)
+        {
+            SortedDictionary<string, string> values = new SortedDictionary<string, string>();
+
+            foreach (string key in toRecord.Cells.Keys)
+            {
+                string fromCell = fromRecord.GetValueOrDefault(key, null);
+                string toCell = toRecord.GetValueOrDefault(key, null);
+
+                bool isChanged = !string.Equals(fromCell, toCell);
+                if (isChanged)
+                {
+                    string value = toRecord.Cells[key];
+                    values.Add(key, value);
+                }
+            }
+
+            return values;
+        }
+
+        /// <summary>
+        /// Removes a row by its primary key values only; the other columns are not checked.
+        /// </summary>
+        private string CreateDeleteStatement(BrareRio.DataAccess.Schema.Table table, Record record)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append("DELETE FROM [");
+            sb.Append(TableData.TableName);
+            sb.Append("] WHERE ");
+
+            for (int i = 0; i < table.PrimaryKeyColumnNames.Length; i++)
+            {
+                string key = table.PrimaryKeyColumnNames[i];
+                string value = record.Cells[key];
+                
+                sb.Append("[" + key + "] = " + value);
+                
+                if (i < table.PrimaryKeyColumnNames.Length - 1)
+                {
+                    sb.Append(" AND ");
+                }
+            }
+
+            return sb.ToString();
+        }
+    }
+}
