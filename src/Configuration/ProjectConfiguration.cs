@@ -230,7 +230,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             switch (objectType) {
                 case DbObjectType.Function:
                     return ComponentDefinition.Functions;
-                case DbObjectType.StoreProcedure:
+                case DbObjectType.Procedure:
                     return ComponentDefinition.Procedures;
                 case DbObjectType.Synonym:
                     return ComponentDefinition.Synonyms;

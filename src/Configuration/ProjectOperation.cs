@@ -15,6 +15,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
         Uninstall,
         DropDatabase,
         DataDiff,
-        Convert
+        Convert,
+        Baseline
         }
 }

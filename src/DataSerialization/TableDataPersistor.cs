@@ -104,7 +104,7 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             }
 
             // Data files of tables that are no longer configured are skipped instead of failing.
-            TableConfig tableConfig = Configuration.GetTableConfig(serializer.TableName, throwOnNotFound: false);
+            TableConfig tableConfig = Configuration.GetTableConfig(serializer.TableName);
             if (tableConfig == null)
             {
                 serializer = null;

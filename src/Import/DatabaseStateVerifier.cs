@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using BrareRio.DataAccess.Schema;
 using BrareRio.DatabaseVersioning.Library.Configuration;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema;
+using Index = BrareRio.DataAccess.Schema.Index;
 
 namespace BrareRio.DatabaseVersioning.Library.Import
 {

@@ -4,6 +4,7 @@ using BrareRio.DatabaseVersioning.Library.Export;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema;
 using BrareRio.DataAccess.Schema;
+using Index = BrareRio.DataAccess.Schema.Index;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -278,7 +279,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         {
             var persistor = new TableDataPersistor(Configuration, TableDataPersistorFileType.JSON);
             // Upgrade and uninstall load data sparsely, and every other mode loads it in full.
-            LoadOptions options = Mode == ImportMode.Upgrade || Mode == ImportMode.Uninstall ? LoadOptions.Sparse : LoadOptions.None;
+            LoadOptions options = Mode == ImportMode.Upgrade || Mode == ImportMode.Uninstall ? LoadOptions.UpgradeOnly : LoadOptions.None;
             return persistor.Load(options);
         }
 
@@ -336,7 +337,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         {
             // Conversion reads the XML files and writes them back through a JSON persistor.
             var persistor = new TableDataPersistor(Configuration, TableDataPersistorFileType.XML);
-            LoadOptions options = Mode == ImportMode.Upgrade || Mode == ImportMode.Uninstall ? LoadOptions.Sparse : LoadOptions.None;
+            LoadOptions options = Mode == ImportMode.Upgrade || Mode == ImportMode.Uninstall ? LoadOptions.UpgradeOnly : LoadOptions.None;
             return persistor.Load(options);
         }
 

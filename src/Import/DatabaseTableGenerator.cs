@@ -1,7 +1,6 @@
 using BrareRio.DatabaseVersioning.Library.Configuration;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema;
-using BrareRio.DatabaseVersioning.Library.Build;
 using System.Collections.Generic;
 using System.IO;
 using BrareRio.DatabaseVersioning.Library.Utilities.IO;

@@ -20,25 +20,25 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data
         /// The name is escaped against the transaction schema, so it must be the object name as
         /// stored there, not already bracketed.
         /// </summary>
-        public static string DropViewStatement(DbContext context, string name)
+        public static string DropViewStatement(this DbContext context, string name)
         {
             name = DataUtil.EscapeObjectName(context.TransactionSchema, name);
             return $"DROP VIEW {name}";
         }
 
-        public static string DropSynonymStatement(DbContext context, string name)
+        public static string DropSynonymStatement(this DbContext context, string name)
         {
             name = DataUtil.EscapeObjectName(context.TransactionSchema, name);
             return $"DROP SYNONYM {name}";
         }
 
-        public static string DropProcedureStatement(DbContext context, string name)
+        public static string DropProcedureStatement(this DbContext context, string name)
         {
             name = DataUtil.EscapeObjectName(context.TransactionSchema, name);
             return $"DROP PROCEDURE {name}";
         }
 
-        public static string DropFunctionStatement(DbContext context, string name)
+        public static string DropFunctionStatement(this DbContext context, string name)
         {
             name = DataUtil.EscapeObjectName(context.TransactionSchema, name);
             return $"DROP FUNCTION {name}";
