@@ -409,10 +409,10 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
         private static IEnumerable<InstallStep> GetInstallSteps(string directory)
         {
             if (Directory.Exists(directory)) {
-                // Steps follow the order Directory.GetFiles returns, which is not sorted here.
-                // Every file is taken regardless of extension, and each step is named after its
-                // file name without the extension.
+                // Steps run in file name order. Every file is taken regardless of extension, and
+                // each step is named after its file name without the extension.
                 string[] files = Directory.GetFiles(directory);
+                Array.Sort(files, StringComparer.Ordinal);
                 foreach (string file in files) {
                     var step = new InstallStep() {
                         Name = Path.GetFileNameWithoutExtension(file),

@@ -144,6 +144,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
             // get the table create script files in the design directory.
             string[] files = Directory.GetFiles(ScriptDirectory, mask);
+            System.Array.Sort(files, System.StringComparer.Ordinal);
 
             // create a bunch scripting helpers.
             foreach (string file in files)

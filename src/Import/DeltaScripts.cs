@@ -40,8 +40,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             using (new TraceContext(Configuration.Tracer))
                 foreach (var delta in DeltasToInstall)
                 {
-                    // Deltas run in the order the file listing returns them, and nothing here
-                    // sorts them by version number.
+                    // Deltas run in file name order, which for xx.yy.zzzz names is version order.
                     var filePath = GetFilePath(delta.InstallScript);
                     TraceScriptNameMessage(delta);
 

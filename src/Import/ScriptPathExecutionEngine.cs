@@ -55,6 +55,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         {
             var pattern = FileHelpers.GetPatternByExtension(Extension);
             var files = Directory.GetFiles(ScriptDirectory, pattern);
+            Array.Sort(files, StringComparer.Ordinal);
             return files;
         }
 

@@ -152,7 +152,7 @@ namespace BrareRio.StandIns.SqlServer
                     value = table.LastIdentity;
                 }
                 else if (fill) value = EvalText(column.Default);
-                return row.Append(SqlValues.Convert(value, column.Type)).ToArray();
+                return row.Append(SqlValues.ForColumn(value, column)).ToArray();
             }).ToList();
 
             foreach (ConstraintDefinition constraint in definition.Constraints.Where(c => !(c is NullableConstraintDefinition)))

@@ -315,7 +315,7 @@ namespace BrareRio.StandIns.SqlServer
                 {
                     row[i] = EvalText(column.Default);
                 }
-                row[i] = SqlValues.Convert(row[i], column.Type);
+                row[i] = SqlValues.ForColumn(row[i], column);
             }
         }
 
@@ -401,7 +401,7 @@ namespace BrareRio.StandIns.SqlServer
                 if (update.WhereClause != null && Test(update.WhereClause.SearchCondition, scope) != true) continue;
                 var row = (object[])old.Clone();
                 foreach (var (index, value) in assignments)
-                    row[index] = SqlValues.Convert(Eval(value, scope), table.Columns[index].Type);
+                    row[index] = SqlValues.ForColumn(Eval(value, scope), table.Columns[index]);
                 changes.Add((position, row));
             }
 

@@ -60,7 +60,16 @@ namespace BrareRio.StandIns.SqlServer
         public static object FromText(string text, ColumnModel column)
         {
             if (text == null) return null;
-            return ClrType(column.Type) == typeof(byte[]) ? System.Convert.FromBase64String(text) : Convert(text, column.Type);
+            return ClrType(column.Type) == typeof(byte[]) ? System.Convert.FromBase64String(text) : ForColumn(text, column);
+        }
+
+        /// <summary>Converts a value for a column, giving decimals the column's scale.</summary>
+        public static object ForColumn(object value, ColumnModel column)
+        {
+            value = Convert(value, column.Type);
+            if (value is decimal number && column.Scale > 0)
+                value = decimal.Round(number, column.Scale) + new decimal(0, 0, 0, false, (byte)column.Scale);
+            return value;
         }
 
         /// <summary>Converts a value to a SQL type, as an implicit conversion or CAST does.</summary>

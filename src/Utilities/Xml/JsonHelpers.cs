@@ -21,12 +21,12 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Xml
 		}
 
 		/// <summary>
-		/// The file is read as UTF-32, while Serialize writes UTF-8.
+		/// The file is read as UTF-8, as Serialize writes it.
 		/// </summary>
 		public static T Deserialize<T>(string file)
 		{
 			var serializer = new JsonSerializer();
-			using (TextReader streamReader = new StreamReader(file, Encoding.UTF32))
+			using (TextReader streamReader = new StreamReader(file, Encoding.UTF8))
 			using (JsonTextReader jsonReader = new JsonTextReader(streamReader))
 				return serializer.Deserialize<T>(jsonReader);
 		}

@@ -1,0 +1,8 @@
+--DO NOT DELETE THIS OR THE FOLLOWING LINE --
+--fnPriceWithTax
+CREATE FUNCTION [dbo].[fnPriceWithTax] (@Price DECIMAL(10, 2))
+RETURNS DECIMAL(10, 2)
+AS
+BEGIN
+    RETURN @Price * 1.2
+END

@@ -1,0 +1,1 @@
+INSERT INTO [InstallLog] ([Step], [Region], [Target]) VALUES ('post-install', '#Region#', '#Connection.Database#')
