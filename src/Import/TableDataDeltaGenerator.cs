@@ -184,9 +184,9 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// </summary>
         private string CreateUpdateStatement(BrareRio.DataAccess.Schema.Table table, Record fromRecord, Record toRecord)
         {
-            // The arguments are swapped on purpose: the database row is passed as "to" so that its
-            // columns drive the comparison.
-            var updatedValues = GetUpdatedValues(toRecord, fromRecord);
+            // The target row is passed as "to", so that its columns drive the comparison and its
+            // values are written, as the inserts write the target rows.
+            var updatedValues = GetUpdatedValues(fromRecord, toRecord);
 
             StringBuilder sb = new StringBuilder();
 
@@ -222,8 +222,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         /// <summary>
         /// Iterates the keys of toRecord only, so a column that exists only in the other record is
-        /// never compared. Yet the value written comes from toRecord, which the caller supplies as
-        /// the database row.
+        /// never compared. The value written comes from toRecord, the target row.
         /// </summary>
         private static SortedDictionary<string, string> GetUpdatedValues(Record toRecord, Record fromRecord)
         {

@@ -27,16 +27,18 @@ namespace BrareRio.StandIns.SqlServer
 
         public Scope Outer { get; }
 
-        public bool TryGet(string name, out object value, out string type)
+        /// <summary>A qualified name is looked up in the rows of the table or alias that it names.</summary>
+        public bool TryGet(string name, string qualifier, out object value, out string type)
         {
-            int index = Rowset.Names.FindIndex(n => Names.Same(n, name));
+            bool named = qualifier == null || Rowset.Name == null || Names.Same(qualifier, Rowset.Name);
+            int index = named ? Rowset.Names.FindIndex(n => Names.Same(n, name)) : -1;
             if (index >= 0)
             {
                 value = Row[index];
                 type = Rowset.Types[index];
                 return true;
             }
-            if (Outer != null) return Outer.TryGet(name, out value, out type);
+            if (Outer != null) return Outer.TryGet(name, qualifier, out value, out type);
             value = null;
             type = null;
             return false;
@@ -157,7 +159,9 @@ namespace BrareRio.StandIns.SqlServer
                 tables.Rows = (m_Database?.Tables ?? new List<TableModel>()).Select(t => new object[] { t.Name, false }).ToList();
                 return tables;
             }
-            return Relation(name);
+            Rowset relation = Relation(name);
+            relation.Name = named.Alias?.Value ?? name;
+            return relation;
         }
 
         private Rowset Relation(string name)
@@ -211,7 +215,9 @@ namespace BrareRio.StandIns.SqlServer
                     if (m_Parameters.TryGetValue(variable.Name, out object parameter)) return parameter is DBNull ? null : parameter;
                     throw SqlErrors.Create(137, $"Must declare the scalar variable \"{variable.Name}\".");
                 case ColumnReferenceExpression column:
-                    if (scope != null && scope.TryGet(NameOf(column), out object value, out _)) return value;
+                    IList<Identifier> parts = column.MultiPartIdentifier.Identifiers;
+                    string qualifier = parts.Count > 1 ? parts[parts.Count - 2].Value : null;
+                    if (scope != null && scope.TryGet(NameOf(column), qualifier, out object value, out _)) return value;
                     throw SqlErrors.Create(207, $"Invalid column name '{NameOf(column)}'.");
                 case ParenthesisExpression parenthesis:
                     return Eval(parenthesis.Expression, scope);

@@ -12,6 +12,9 @@ namespace BrareRio.StandIns.SqlServer
     /// <summary>Named, typed columns and their rows: a table, a view or a query result.</summary>
     internal sealed class Rowset
     {
+        /// <summary>The table's name or alias that qualified column references name.</summary>
+        public string Name { get; set; }
+
         public List<string> Names { get; } = new List<string>();
 
         public List<string> Types { get; } = new List<string>();
@@ -432,7 +435,7 @@ namespace BrareRio.StandIns.SqlServer
 
         private static Rowset TableRowset(TableModel table)
         {
-            var rowset = new Rowset { Rows = table.Rows };
+            var rowset = new Rowset { Name = table.Name, Rows = table.Rows };
             foreach (ColumnModel column in table.Columns)
             {
                 rowset.Names.Add(column.Name);
