@@ -91,8 +91,20 @@ namespace BrareRio.StandIns.SqlServer
             }
         }
 
-        /// <summary>Adds columns and constraints. With nothing changed on failure for ALTER TABLE, as a statement should.</summary>
+        /// <summary>Adds columns and constraints.</summary>
         private void AddTableElements(TableModel table, TableDefinition definition, ConstraintEnforcement existingRows, bool creating)
+        {
+            AlterAtomically(table, () =>
+            {
+                foreach (ColumnDefinition columnDefinition in definition.ColumnDefinitions)
+                    AddColumn(table, columnDefinition, creating);
+                foreach (ConstraintDefinition constraint in definition.TableConstraints)
+                    AddConstraint(table, constraint, null, existingRows, creating);
+            });
+        }
+
+        /// <summary>Makes a change to a table that leaves it as it was when the change fails, as a statement should.</summary>
+        private static void AlterAtomically(TableModel table, Action change)
         {
             var columnsBefore = table.Columns.ToList();
             var constraintsBefore = table.Constraints.ToList();
@@ -100,10 +112,7 @@ namespace BrareRio.StandIns.SqlServer
             var defaultsBefore = table.Columns.Select(c => (c.DefaultName, c.Default)).ToList();
             try
             {
-                foreach (ColumnDefinition columnDefinition in definition.ColumnDefinitions)
-                    AddColumn(table, columnDefinition, creating);
-                foreach (ConstraintDefinition constraint in definition.TableConstraints)
-                    AddConstraint(table, constraint, null, existingRows, creating);
+                change();
             }
             catch
             {
@@ -225,11 +234,7 @@ namespace BrareRio.StandIns.SqlServer
 
         private void DropTableElements(TableModel table, IList<AlterTableDropTableElement> elements)
         {
-            var columnsBefore = table.Columns.ToList();
-            var constraintsBefore = table.Constraints.ToList();
-            var rowsBefore = table.Rows.ToList();
-            var defaultsBefore = table.Columns.Select(c => (c.DefaultName, c.Default)).ToList();
-            try
+            AlterAtomically(table, () =>
             {
                 foreach (AlterTableDropTableElement element in elements)
                 {
@@ -262,16 +267,7 @@ namespace BrareRio.StandIns.SqlServer
                             throw SqlErrors.Create(3728, $"'{name}' is not a constraint.");
                     }
                 }
-            }
-            catch
-            {
-                for (int i = 0; i < defaultsBefore.Count; i++)
-                    (columnsBefore[i].DefaultName, columnsBefore[i].Default) = defaultsBefore[i];
-                table.Columns = columnsBefore;
-                table.Constraints = constraintsBefore;
-                table.Rows = rowsBefore;
-                throw;
-            }
+            });
         }
 
         /// <summary>CHECK / NOCHECK CONSTRAINT: applies to foreign key and check constraints, as on SQL Server.</summary>
