@@ -278,7 +278,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         private IEnumerable<TableDataSerializer> GetTableData()
         {
             var persistor = new TableDataPersistor(Configuration, TableDataPersistorFileType.JSON);
-            // Upgrade and uninstall load data sparsely, and every other mode loads it in full.
+            // Upgrade and uninstall leave install-only tables out, and every other mode loads them all.
             LoadOptions options = Mode == ImportMode.Upgrade || Mode == ImportMode.Uninstall ? LoadOptions.UpgradeOnly : LoadOptions.None;
             return persistor.Load(options);
         }

@@ -47,8 +47,6 @@ namespace BrareRio.StandIns.SqlServer
 
     internal sealed partial class Session
     {
-        private static readonly Random Random = new Random();
-
         private Rowset Select(QueryExpression query, Scope outer)
         {
             if (query is QueryParenthesisExpression parenthesis) return Select(parenthesis.QueryExpression, outer);
@@ -299,7 +297,7 @@ namespace BrareRio.StandIns.SqlServer
                 case "DB_NAME": return DatabaseName;
                 case "OBJECT_ID": return ObjectId(Convert.ToString(args[0]));
                 case "ISNULL": return args[0] ?? args[1];
-                case "RAND": return args.Count > 0 && args[0] != null ? new Random(Convert.ToInt32(args[0])).NextDouble() : Random.NextDouble();
+                case "RAND": return args.Count > 0 && args[0] != null ? new Random(Convert.ToInt32(args[0])).NextDouble() : Random.Shared.NextDouble();
                 case "CHECKSUM": return args.Aggregate(17, (hash, v) => unchecked(hash * 31 + (SqlValues.ToDisplay(v) ?? "").GetHashCode()));
                 case "ROUND": return args[0] == null ? null : (object)Math.Round(SqlValues.ToDecimal(args[0]), Convert.ToInt32(args[1]), MidpointRounding.AwayFromZero);
                 case "ABS": return args[0] == null ? null : (object)Math.Abs(SqlValues.ToDecimal(args[0]));
