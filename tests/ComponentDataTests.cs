@@ -29,7 +29,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
 
         private static void AssertNoStateColumn(Workspace workspace)
         {
-            using (var context = ImportTests.Context(workspace))
+            using (var context = workspace.Context())
                 foreach (string table in new[] { "Category", "Product", "Setting" })
                     Assert.Null(context.TransactionSchema.GetTableByName(table).GetColumnByName("_cs_dbv_state"));
         }

@@ -152,7 +152,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
             using (var workspace = new Workspace())
             {
                 workspace.Run(ProjectOperation.Import);
-                using (var context = ImportTests.Context(workspace))
+                using (var context = workspace.Context())
                 {
                     Table category = context.TransactionSchema.GetTableByName("Category");
                     Table product = context.TransactionSchema.GetTableByName("Product");

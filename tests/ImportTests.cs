@@ -13,11 +13,6 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
 {
     public class ImportTests
     {
-        internal static DbContext Context(Workspace workspace, string database = "Shop")
-        {
-            return new DbContext(new DbConnectionInfo(DriverType.Microsoft, DatabaseType.SQL_Server, workspace.Server, database, "sa", "", null, null, null, null));
-        }
-
         [Fact]
         public void ImportBuildsTheDatabaseFromTheComponentFolder()
         {
@@ -31,7 +26,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 Assert.Equal(new[] { "pre-install|EU|Shop", "post-install|EU|Shop" }, workspace.Rows("SELECT [Step], [Region], [Target] FROM [InstallLog] ORDER BY [InstallLogID]"));
                 Assert.Equal(new[] { "10|BK-001", "11|BK-002" }, workspace.Rows("SELECT [ProductID], [Code] FROM [vActiveProduct]"));
 
-                using (DbContext context = Context(workspace))
+                using (DbContext context = workspace.Context())
                 {
                     DataSourceSchema schema = context.TransactionSchema;
                     Assert.Equal(new[] { "ProductID" }, schema.GetTableByName("Product").PrimaryKeyColumnNames);
@@ -114,7 +109,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 workspace.Query("CREATE DATABASE [Shop]", "master");
 
                 var script = new TableObjectScript(new NullTracer(), file);
-                using (DbContext context = Context(workspace))
+                using (DbContext context = workspace.Context())
                 {
                     script.CreateTable(context);
                     script.CreateDefaults(context);
@@ -144,7 +139,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                     "SET ANSI_NULLS ON", "go  ", "", "  GO", "PRINT 'it''s {@cb_TargetDbName}'", "SET NOCOUNT ON"));
                 ProjectConfiguration configuration = workspace.Configure(ProjectOperation.Import);
                 var engine = new DatabaseScriptsExecutionEngine(configuration);
-                using (DbContext context = Context(workspace, "master"))
+                using (DbContext context = workspace.Context("master"))
                 {
                     engine.ExecuteScript(context, Path.Combine(workspace.ComponentPath, "Database", "02.Options.sql"));
                     string[] executed = context.ExecutedEvents.Select(e => e.Substring(e.IndexOf(" : ") + 3)).ToArray();
@@ -154,7 +149,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 }
 
                 Directory.Delete(Path.Combine(workspace.ComponentPath, "Database"), true);
-                Assert.Throws<InvalidOperationException>(() => engine.Build(Context(workspace, "master")));
+                Assert.Throws<InvalidOperationException>(() => engine.Build(workspace.Context("master")));
             }
         }
 
@@ -170,7 +165,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                     "--DO NOT DELETE THIS OR THE FOLLOWING LINE --\n--aOrphan\nCREATE VIEW [dbo].[aOrphan] AS SELECT [A] FROM [dbo].[Missing]");
                 ProjectConfiguration configuration = workspace.Configure(ProjectOperation.Update);
 
-                using (DbContext context = Context(workspace))
+                using (DbContext context = workspace.Context())
                 {
                     var failure = Assert.Throws<AggregateException>(() => new ObjectGenerationManager(configuration).GenerateObjects(context));
                     Assert.Contains("Missing", Assert.Single(failure.InnerExceptions).Message);

@@ -29,7 +29,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 Assert.Equal(new[] { "0" }, workspace.Rows("SELECT DISTINCT [Stock] FROM [Product]").Distinct());
                 Assert.Contains("WARNING: Encountered disabled trigger 'trProduct_Audit' on table 'Product'.", workspace.Tracer.Lines);
                 Assert.Equal(new[] { "10", "11" }, workspace.Rows("SELECT [ProductID] FROM [vActiveProduct]"));
-                using (var context = ImportTests.Context(workspace))
+                using (var context = workspace.Context())
                 {
                     Assert.True(context.TransactionSchema.FindTriggers().Single().Enabled);
                     Assert.Contains("IX_Category_Name", context.TransactionSchema.GetIndexesByTableName("Category").Select(i => i.Name));

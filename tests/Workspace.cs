@@ -8,6 +8,7 @@ using BrareRio.DataAccess;
 using BrareRio.DatabaseVersioning.Configuration;
 using BrareRio.DatabaseVersioning.Library;
 using BrareRio.DatabaseVersioning.Library.Configuration;
+using BrareRio.DatabaseVersioning.Library.Utilities.Data;
 using BrareRio.Utilities.Diagnostics.Tracing;
 
 namespace BrareRio.DatabaseVersioning.Library.Tests
@@ -59,11 +60,17 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
             new DatabaseImporterExporter(Configure(operation, componentFile, instance)).ExecuteImportExport();
         }
 
+        /// <summary>A library context on a database of this workspace's server.</summary>
+        public DbContext Context(string database = "Shop")
+        {
+            return new DbContext(new DbConnectionInfo(DriverType.Microsoft, DatabaseType.SQL_Server, Server, database, "sa", "", null, null, null, null));
+        }
+
         /// <summary>Runs SQL against a database of this workspace's server, as a client would.</summary>
         public DataTable Query(string sql, string database = "Shop")
         {
-            var info = new DbConnectionInfo(DriverType.Microsoft, DatabaseType.SQL_Server, Server, database, "sa", "", null, null, null, null);
-            return DataServiceFactory.GetDataService(info).GetDataTable(sql);
+            using (DbContext context = Context(database))
+                return context.DataService.GetDataTable(sql);
         }
 
         public List<string> Rows(string sql, string database = "Shop")
