@@ -52,7 +52,9 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 Assert.Contains("1 AS [ProductID]", stub);
                 Assert.Contains("'1' AS [Code]", stub);
                 Assert.Contains("WHERE  1 = 0", stub);
-                Assert.Contains("FROM   [{@cb_TargetDbName}].[dbo].[Product]", File.ReadAllText(Path.Combine(workspace.ComponentPath, "Views", "vProduct.sql")));
+                string view = File.ReadAllText(Path.Combine(workspace.ComponentPath, "Views", "vProduct.sql"));
+                Assert.Contains("FROM   [{@cb_TargetDbName}].[dbo].[Product] AS p", view);
+                Assert.Contains("JOIN\n       [{@cb_TargetDbName}].[dbo].[Category] AS c\n       ON c.[CategoryID] = p.[CategoryID]", view.Replace("\r\n", "\n"));
                 Assert.Empty(Directory.GetFiles(Path.Combine(workspace.ComponentPath, "Procedures")));
                 Assert.Contains("RETURNS INT", File.ReadAllText(Path.Combine(workspace.ComponentPath, "Functions", "fnPriceWithTax.sql")));
             }

@@ -1,5 +1,6 @@
-// Stand-in for SQL Server: SELECT over one table, view or synonym (or none), and the scalar and
-// boolean expressions of T-SQL that the library and its scripts use.
+// Stand-in for SQL Server: SELECT over one table, view or synonym (or none) or over tables joined
+// with aliases, with GROUP BY and aggregates, and the scalar and boolean expressions of T-SQL that
+// the library and its scripts use.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,11 +15,12 @@ namespace BrareRio.StandIns.SqlServer
     /// <summary>The row an expression is evaluated against, and the rows around it in outer queries.</summary>
     internal sealed class Scope
     {
-        public Scope(Rowset rowset, object[] row, Scope outer)
+        public Scope(Rowset rowset, object[] row, Scope outer, List<object[]> group = null)
         {
             Rowset = rowset;
             Row = row;
             Outer = outer;
+            Group = group;
         }
 
         public Rowset Rowset { get; }
@@ -27,11 +29,23 @@ namespace BrareRio.StandIns.SqlServer
 
         public Scope Outer { get; }
 
-        /// <summary>A qualified name is looked up in the rows of the table or alias that it names.</summary>
+        /// <summary>In a grouped query, the rows of this row's group, which aggregates run over.</summary>
+        public List<object[]> Group { get; }
+
+        /// <summary>A qualified name is looked up in the columns of the table or alias that it names.</summary>
+        public static int IndexOf(Rowset rowset, string name, string qualifier)
+        {
+            for (int i = 0; i < rowset.Names.Count; i++)
+            {
+                string table = rowset.QualifierOf(i);
+                if (Names.Same(rowset.Names[i], name) && (qualifier == null || table == null || Names.Same(qualifier, table))) return i;
+            }
+            return -1;
+        }
+
         public bool TryGet(string name, string qualifier, out object value, out string type)
         {
-            bool named = qualifier == null || Rowset.Name == null || Names.Same(qualifier, Rowset.Name);
-            int index = named ? Rowset.Names.FindIndex(n => Names.Same(n, name)) : -1;
+            int index = IndexOf(Rowset, name, qualifier);
             if (index >= 0)
             {
                 value = Row[index];
@@ -54,19 +68,22 @@ namespace BrareRio.StandIns.SqlServer
                 throw SqlErrors.Create(40000, "Only a plain SELECT is carried out here.");
 
             Rowset source = specification.FromClause == null ? OneEmptyRow()
-                : specification.FromClause.TableReferences.Count == 1 ? Relation(specification.FromClause.TableReferences[0])
-                : throw SqlErrors.Create(40000, "Only a SELECT from one table is carried out here.");
+                : specification.FromClause.TableReferences.Count == 1 ? Relation(specification.FromClause.TableReferences[0], outer)
+                : throw SqlErrors.Create(40000, "Only a SELECT from one table or from joined tables is carried out here.");
 
-            List<object[]> rows = source.Rows
-                .Where(row => specification.WhereClause == null || Test(specification.WhereClause.SearchCondition, new Scope(source, row, outer)) == true)
+            List<Scope> rows = source.Rows
+                .Select(row => new Scope(source, row, outer))
+                .Where(scope => specification.WhereClause == null || Test(specification.WhereClause.SearchCondition, scope) == true)
                 .ToList();
+            if (specification.GroupByClause != null || specification.SelectElements.Any(ContainsAggregate))
+                rows = Groups(specification.GroupByClause, source, rows, outer);
 
             if (query.OrderByClause != null)
             {
-                IOrderedEnumerable<object[]> ordered = null;
+                IOrderedEnumerable<Scope> ordered = null;
                 foreach (ExpressionWithSortOrder element in query.OrderByClause.OrderByElements)
                 {
-                    Func<object[], object> key = row => Eval(element.Expression, new Scope(source, row, outer));
+                    Func<Scope, object> key = scope => Eval(element.Expression, scope);
                     bool descending = element.SortOrder == SortOrder.Descending;
                     ordered = ordered == null
                         ? (descending ? rows.OrderByDescending(key, ValueComparer.Instance) : rows.OrderBy(key, ValueComparer.Instance))
@@ -79,27 +96,16 @@ namespace BrareRio.StandIns.SqlServer
                 rows = rows.Take(Convert.ToInt32(Eval(specification.TopRowFilter.Expression, outer))).ToList();
 
             var result = new Rowset();
-            bool aggregate = specification.SelectElements.OfType<SelectScalarExpression>()
-                .Any(e => e.Expression is FunctionCall call && Names.Same(call.FunctionName.Value, "COUNT"));
-            if (aggregate)
-            {
-                foreach (SelectScalarExpression element in specification.SelectElements.Cast<SelectScalarExpression>())
-                {
-                    result.Names.Add(element.ColumnName?.Value ?? "");
-                    result.Types.Add("int");
-                }
-                result.Rows.Add(specification.SelectElements.Select(_ => (object)rows.Count).ToArray());
-                return result;
-            }
-
             var projections = new List<Func<Scope, object>>();
             foreach (SelectElement element in specification.SelectElements)
             {
                 switch (element)
                 {
-                    case SelectStarExpression _:
+                    case SelectStarExpression star:
+                        string table = star.Qualifier?.Identifiers.Last().Value;
                         for (int i = 0; i < source.Names.Count; i++)
                         {
+                            if (table != null && !Names.Same(table, source.QualifierOf(i))) continue;
                             int index = i;
                             result.Names.Add(source.Names[i]);
                             result.Types.Add(source.Types[i]);
@@ -107,16 +113,10 @@ namespace BrareRio.StandIns.SqlServer
                         }
                         break;
                     case SelectScalarExpression scalar:
-                        string type = null;
                         string name = scalar.ColumnName?.Value;
-                        if (scalar.Expression is ColumnReferenceExpression column)
-                        {
-                            name = name ?? NameOf(column);
-                            int index = source.Names.FindIndex(n => Names.Same(n, NameOf(column)));
-                            if (index >= 0) type = source.Types[index];
-                        }
+                        if (scalar.Expression is ColumnReferenceExpression column) name = name ?? NameOf(column);
                         result.Names.Add(name ?? "");
-                        result.Types.Add(type);
+                        result.Types.Add(DeclaredType(scalar.Expression, source));
                         projections.Add(scope => Eval(scalar.Expression, scope));
                         break;
                     default:
@@ -124,11 +124,8 @@ namespace BrareRio.StandIns.SqlServer
                 }
             }
 
-            foreach (object[] row in rows)
-            {
-                var scope = new Scope(source, row, outer);
+            foreach (Scope scope in rows)
                 result.Rows.Add(projections.Select(p => p(scope)).ToArray());
-            }
             for (int i = 0; i < result.Types.Count; i++)
             {
                 if (result.Types[i] != null) continue;
@@ -143,10 +140,106 @@ namespace BrareRio.StandIns.SqlServer
             return new Rowset { Rows = new List<object[]> { new object[0] } };
         }
 
-        private Rowset Relation(TableReference reference)
+        private static readonly string[] AggregateNames = { "COUNT", "SUM", "MIN", "MAX", "AVG" };
+
+        private static bool IsAggregate(FunctionCall call)
         {
+            return call.CallTarget == null && AggregateNames.Any(name => Names.Same(name, call.FunctionName.Value));
+        }
+
+        /// <summary>Whether a select item holds an aggregate of this query (not of a subquery within it).</summary>
+        private static bool ContainsAggregate(SelectElement element)
+        {
+            var finder = new AggregateFinder();
+            element.Accept(finder);
+            return finder.Found;
+        }
+
+        private sealed class AggregateFinder : TSqlFragmentVisitor
+        {
+            public bool Found { get; private set; }
+
+            public override void ExplicitVisit(FunctionCall node)
+            {
+                if (IsAggregate(node)) Found = true;
+                else base.ExplicitVisit(node);
+            }
+
+            public override void ExplicitVisit(ScalarSubquery node)
+            {
+            }
+        }
+
+        /// <summary>
+        /// One scope a group, standing on the group's first row with the group's rows beside it; without
+        /// GROUP BY the whole set is one group, even when it is empty.
+        /// </summary>
+        private List<Scope> Groups(GroupByClause groupBy, Rowset source, List<Scope> rows, Scope outer)
+        {
+            var groups = new List<(object[] key, List<object[]> rows)>();
+            if (groupBy == null) groups.Add((new object[0], new List<object[]>()));
+            foreach (Scope scope in rows)
+            {
+                object[] key = groupBy == null ? new object[0] : groupBy.GroupingSpecifications
+                    .Select(specification => specification is ExpressionGroupingSpecification expression ? Eval(expression.Expression, scope)
+                        : throw SqlErrors.Create(40000, "Only GROUP BY expressions are carried out here."))
+                    .ToArray();
+                int index = groups.FindIndex(g => g.key.Zip(key, SameKeyValue).All(same => same));
+                if (index < 0) groups.Add((key, new List<object[]>()));
+                groups[index < 0 ? groups.Count - 1 : index].rows.Add(scope.Row);
+            }
+            return groups.Select(g => new Scope(source, g.rows.FirstOrDefault() ?? new object[source.Names.Count], outer, g.rows)).ToList();
+        }
+
+        private object Aggregate(string name, FunctionCall function, Scope scope)
+        {
+            if (scope?.Group == null)
+                throw SqlErrors.Create(147, "An aggregate may not appear in the WHERE clause unless it is in a subquery contained in a HAVING clause or a select list.");
+            if (function.Parameters.Count == 1 && function.Parameters[0] is ColumnReferenceExpression all && all.ColumnType == ColumnType.Wildcard)
+                return scope.Group.Count;
+            List<object> values = scope.Group.Select(row => Eval(function.Parameters[0], new Scope(scope.Rowset, row, scope.Outer)))
+                .Where(value => value != null).ToList();
+            switch (name)
+            {
+                case "COUNT": return values.Count;
+                case "MIN": return values.OrderBy(value => value, ValueComparer.Instance).FirstOrDefault();
+                case "MAX": return values.OrderByDescending(value => value, ValueComparer.Instance).FirstOrDefault();
+            }
+            if (values.Count == 0) return null;
+            object sum = values.Aggregate((total, value) => SqlValues.Arithmetic('+', total, value));
+            return name == "SUM" ? sum : SqlValues.Arithmetic('/', sum, values.Count);
+        }
+
+        /// <summary>The SQL type of a select item that names a column, or counts or aggregates one; null for others.</summary>
+        private static string DeclaredType(ScalarExpression expression, Rowset source)
+        {
+            if (expression is FunctionCall call && IsAggregate(call))
+                return Names.Same(call.FunctionName.Value, "COUNT") ? "int" : DeclaredType(call.Parameters[0], source);
+            if (!(expression is ColumnReferenceExpression column) || column.ColumnType == ColumnType.Wildcard) return null;
+            int index = Scope.IndexOf(source, NameOf(column), QualifierOf(column));
+            return index < 0 ? null : source.Types[index];
+        }
+
+        private static string QualifierOf(ColumnReferenceExpression column)
+        {
+            IList<Identifier> parts = column.MultiPartIdentifier.Identifiers;
+            return parts.Count > 1 ? parts[parts.Count - 2].Value : null;
+        }
+
+        private Rowset Relation(TableReference reference, Scope outer)
+        {
+            switch (reference)
+            {
+                case JoinParenthesisTableReference parenthesis:
+                    return Relation(parenthesis.Join, outer);
+                case QualifiedJoin join when join.QualifiedJoinType == QualifiedJoinType.Inner || join.QualifiedJoinType == QualifiedJoinType.LeftOuter:
+                    return Join(Relation(join.FirstTableReference, outer), Relation(join.SecondTableReference, outer), join.SearchCondition,
+                        join.QualifiedJoinType == QualifiedJoinType.LeftOuter, outer);
+                case UnqualifiedJoin cross when cross.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
+                    return Join(Relation(cross.FirstTableReference, outer), Relation(cross.SecondTableReference, outer), null, false, outer);
+            }
             if (!(reference is NamedTableReference named))
-                throw SqlErrors.Create(40000, "Only a named table, view or synonym can be selected from here.");
+                throw SqlErrors.Create(40000, "Only a named table, view or synonym, or an INNER, LEFT or CROSS JOIN of them, can be selected from here.");
             string schema = named.SchemaObject.SchemaIdentifier?.Value;
             string name = NameOf(named.SchemaObject);
             if (Names.Same(schema, "sys") && Names.Same(name, "tables"))
@@ -191,6 +284,34 @@ namespace BrareRio.StandIns.SqlServer
             throw SqlErrors.Create(208, $"Invalid object name '{name}'.");
         }
 
+        /// <summary>
+        /// Each left row with each right row that meets the condition; a LEFT JOIN keeps a left row
+        /// that meets none, with NULLs on the right.
+        /// </summary>
+        private Rowset Join(Rowset left, Rowset right, BooleanExpression condition, bool keepLeft, Scope outer)
+        {
+            var joined = new Rowset();
+            foreach (Rowset side in new[] { left, right })
+            {
+                for (int i = 0; i < side.Names.Count; i++) joined.Qualifiers.Add(side.QualifierOf(i));
+                joined.Names.AddRange(side.Names);
+                joined.Types.AddRange(side.Types);
+            }
+            foreach (object[] first in left.Rows)
+            {
+                bool matched = false;
+                foreach (object[] second in right.Rows)
+                {
+                    object[] row = first.Concat(second).ToArray();
+                    if (condition != null && Test(condition, new Scope(joined, row, outer)) != true) continue;
+                    joined.Rows.Add(row);
+                    matched = true;
+                }
+                if (!matched && keepLeft) joined.Rows.Add(first.Concat(new object[right.Names.Count]).ToArray());
+            }
+            return joined;
+        }
+
         private object Eval(ScalarExpression expression, Scope scope)
         {
             switch (expression)
@@ -213,9 +334,7 @@ namespace BrareRio.StandIns.SqlServer
                     if (m_Parameters.TryGetValue(variable.Name, out object parameter)) return parameter is DBNull ? null : parameter;
                     throw SqlErrors.Create(137, $"Must declare the scalar variable \"{variable.Name}\".");
                 case ColumnReferenceExpression column:
-                    IList<Identifier> parts = column.MultiPartIdentifier.Identifiers;
-                    string qualifier = parts.Count > 1 ? parts[parts.Count - 2].Value : null;
-                    if (scope != null && scope.TryGet(NameOf(column), qualifier, out object value, out _)) return value;
+                    if (scope != null && scope.TryGet(NameOf(column), QualifierOf(column), out object value, out _)) return value;
                     throw SqlErrors.Create(207, $"Invalid column name '{NameOf(column)}'.");
                 case ParenthesisExpression parenthesis:
                     return Eval(parenthesis.Expression, scope);
@@ -287,6 +406,7 @@ namespace BrareRio.StandIns.SqlServer
             string name = function.FunctionName.Value.ToUpperInvariant();
             if (function.CallTarget != null)
                 throw SqlErrors.Create(4121, $"Cannot find either column \"dbo\" or the user-defined function or aggregate \"{Text(function)}\", or the name is ambiguous.");
+            if (IsAggregate(function)) return Aggregate(name, function, scope);
             List<object> args = function.Parameters.Select(p => Eval(p, scope)).ToList();
             switch (name)
             {

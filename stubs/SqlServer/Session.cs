@@ -20,6 +20,14 @@ namespace BrareRio.StandIns.SqlServer
         public List<string> Types { get; } = new List<string>();
 
         public List<object[]> Rows { get; set; } = new List<object[]>();
+
+        /// <summary>In a join, the table or alias of each column; else empty, and Name stands for every column.</summary>
+        public List<string> Qualifiers { get; } = new List<string>();
+
+        public string QualifierOf(int column)
+        {
+            return Qualifiers.Count > 0 ? Qualifiers[column] : Name;
+        }
     }
 
     internal sealed partial class Session
