@@ -12,11 +12,15 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
 {
     public class ComponentDataTests
     {
+        internal static readonly TableIdentifier ProductsByCategory =
+            new TableIdentifier { Name = "Product", SplitValueRetrievalSql = "SELECT [Name] FROM [Category] WHERE [CategoryID] = !CategoryID!" };
+
         /// <summary>A database made by Import, then changed: a renamed category, a changed and a missing product, extra rows in and out of scope.</summary>
-        private static Workspace ChangedDatabase()
+        private static Workspace ChangedDatabase(Action<Workspace> beforeChanges = null)
         {
             var workspace = new Workspace();
             workspace.Run(ProjectOperation.Import);
+            beforeChanges?.Invoke(workspace);
             workspace.Query("UPDATE [Category] SET [Name] = 'Old Books' WHERE [CategoryID] = 1");
             workspace.Query("INSERT INTO [Category] ([Name], [Region]) VALUES ('Maps', 'US')");
             workspace.Query("UPDATE [Product] SET [Price] = 99, [Notes] = 'Local note' WHERE [ProductID] = 10");
@@ -62,6 +66,22 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                     workspace.Rows("SELECT [ProductID], [Price], [Notes] FROM [Product] ORDER BY [ProductID]"));
                 Assert.Equal(new[] { "Currency|USD" }, workspace.Rows("SELECT * FROM [Setting]"));
                 AssertNoStateColumn(workspace);
+            }
+        }
+
+        [Fact]
+        public void UpgradeReadsEveryGroupFileOfASplitTableAndLeavesOutThoseOfAnInstallOnlyOne()
+        {
+            var settingsByName = new TableIdentifier { Name = "Setting", SplitValueRetrievalSql = "SELECT !SettingName!" };
+            using (Workspace workspace = ChangedDatabase(w => w.ExportSplit(ProductsByCategory, settingsByName)))
+            {
+                Assert.True(File.Exists(Path.Combine(workspace.ComponentPath, "Data", "Categories", "Currency", "Setting.json")));
+
+                workspace.Run(ProjectOperation.Upgrade);
+
+                Assert.Equal(new[] { "10|12.50|Local note", "11|30.00|NULL", "20|0.00|", "40|0.00|NULL" },
+                    workspace.Rows("SELECT [ProductID], [Price], [Notes] FROM [Product] ORDER BY [ProductID]"));
+                Assert.Equal(new[] { "Currency|USD" }, workspace.Rows("SELECT * FROM [Setting]"));
             }
         }
 

@@ -66,18 +66,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
             using (var workspace = new Workspace())
             {
                 workspace.Run(ProjectOperation.Import);
-                ProjectConfiguration configuration = workspace.Configure(ProjectOperation.Export);
-                configuration.ComponentDefinition.ExportOptions = new ExportOptions
-                {
-                    FolderGroup = new FolderGroup
-                    {
-                        Name = "Categories",
-                        ColumnName = "CategoryID",
-                        TableIdentifiers = { new TableIdentifier { Name = "Product", SplitValueRetrievalSql = "SELECT [Name] FROM [Category] WHERE [CategoryID] = !CategoryID!" } }
-                    }
-                };
-
-                new DatabaseImporterExporter(configuration).ExecuteImportExport();
+                workspace.ExportSplit(ComponentDataTests.ProductsByCategory);
 
                 string data = Path.Combine(workspace.ComponentPath, "Data");
                 JObject properties = JObject.Parse(File.ReadAllText(Path.Combine(data, "Product.json")));

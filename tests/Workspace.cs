@@ -60,6 +60,17 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
             new DatabaseImporterExporter(Configure(operation, componentFile, instance)).ExecuteImportExport();
         }
 
+        /// <summary>Exports with the given tables split into the folder group Categories by CategoryID.</summary>
+        public void ExportSplit(params TableIdentifier[] tables)
+        {
+            ProjectConfiguration configuration = Configure(ProjectOperation.Export);
+            configuration.ComponentDefinition.ExportOptions = new ExportOptions
+            {
+                FolderGroup = new FolderGroup { Name = "Categories", ColumnName = "CategoryID", TableIdentifiers = tables.ToList() }
+            };
+            new DatabaseImporterExporter(configuration).ExecuteImportExport();
+        }
+
         /// <summary>A library context on a database of this workspace's server.</summary>
         public DbContext Context(string database = "Shop")
         {

@@ -55,6 +55,7 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
         public IEnumerable<TableDataSerializer> Load(LoadOptions options)
         {
             var combined = new Dictionary<string, TableDataSerializer>();
+            var leftOut = new HashSet<string>();
 
             IEnumerable<string> files = GetFiles();
             // Turned into a list so that Except below works on a fixed snapshot.
@@ -66,7 +67,11 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             foreach (string file in dataInRoot)
             {
                 TableDataSerializer serializer;
-                if (!TryLoad(file, options, out serializer)) continue;
+                if (!TryLoad(file, options, out serializer))
+                {
+                    leftOut.Add(serializer.TableName);
+                    continue;
+                }
 
                 // Each table may have only one root file, which holds its metadata.
                 if (combined.ContainsKey(serializer.TableName))
@@ -78,10 +83,10 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             foreach (string file in dataInNested)
             {
                 TableDataSerializer serializer;
-                if (!TryLoad(file, options, out serializer)) continue;
+                // The records-only files of a table whose root file was left out are left out too.
+                if (!TryLoad(file, options, out serializer) || leftOut.Contains(serializer.TableName)) continue;
 
-                // A nested file whose table has no root file is an error, unless it was already
-                // skipped by TryLoad.
+                // A nested file whose table has no root file is an error.
                 if (!combined.ContainsKey(serializer.TableName))
                     throw new InvalidDataException("The file containing the metadata for the " + serializer.TableName + " is missing");
 
@@ -96,10 +101,10 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
         {
             serializer = Deserialize(file);
 
-            // Install-only tables are left out of upgrade-only loads.
+            // Install-only tables are left out of upgrade-only loads. A file that is left out is
+            // still handed back, so that the caller knows its table.
             if (options.HasFlag(LoadOptions.UpgradeOnly) && serializer.InstallOnly)
             {
-                serializer = null;
                 return false;
             }
 
@@ -107,7 +112,6 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             TableConfig tableConfig = Configuration.GetTableConfig(serializer.TableName);
             if (tableConfig == null)
             {
-                serializer = null;
                 return false;
             }
 

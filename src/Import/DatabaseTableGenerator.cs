@@ -1,6 +1,7 @@
 using BrareRio.DatabaseVersioning.Library.Configuration;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using BrareRio.DatabaseVersioning.Library.Utilities.IO;
@@ -144,7 +145,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
             // get the table create script files in the design directory.
             string[] files = Directory.GetFiles(ScriptDirectory, mask);
-            System.Array.Sort(files, System.StringComparer.Ordinal);
+            Array.Sort(files, StringComparer.Ordinal);
 
             // create a bunch scripting helpers.
             foreach (string file in files)
