@@ -93,9 +93,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 workspace.Query("UPDATE [Category] SET [Name] = 'Audio', [IsActive] = 1 WHERE [CategoryID] = 2");
                 workspace.Run(ProjectOperation.Export);
 
-                string connector = Path.Combine(workspace.Root, "connectors", "Shop.xml");
-                File.WriteAllText(connector, File.ReadAllText(connector).Replace("<TargetConnection DeleteIfExists=\"false\">\n    <ConnectionString Server=\"" + workspace.Server + "\" Database=\"Shop\"",
-                    "<TargetConnection DeleteIfExists=\"false\">\n    <ConnectionString Server=\"" + workspace.Server + "\" Database=\"Copy\""));
+                workspace.Retarget("Copy");
                 workspace.Run(ProjectOperation.Import);
 
                 foreach (string table in new[] { "Category", "Product", "Setting" })
@@ -120,20 +118,33 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 Assert.False(File.Exists(delta));
 
                 workspace.Query("UPDATE [Category] SET [Name] = 'Old Books' WHERE [CategoryID] = 1");
-                workspace.Query("INSERT INTO [Product] ([ProductID], [CategoryID], [Code], [Name], [Price]) VALUES (50, 2, 'MU-050', 'Loud Tunes', 5)");
+                workspace.Query("UPDATE [Category] SET [IsActive] = 1 WHERE [CategoryID] = 2");
+                workspace.Query("UPDATE [Product] SET [Notes] = '' WHERE [ProductID] = 10");
+                workspace.Query("UPDATE [Product] SET [Notes] = NULL WHERE [ProductID] = 20");
+                workspace.Query("INSERT INTO [Product] ([ProductID], [CategoryID], [Code], [Name], [Price], [Notes]) VALUES (50, 2, 'MU-050', 'Loud Tunes', 5, '')");
                 workspace.Query("DELETE FROM [Product] WHERE [ProductID] = 11");
                 workspace.Run(ProjectOperation.DataDiff);
 
                 string[] lines = File.ReadAllLines(delta).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
                 Assert.Contains("UPDATE [Category] SET [Name] = N'Old Books' WHERE [CategoryID] = 1", lines);
-                Assert.Contains("INSERT INTO [Product] ([CategoryID], [Code], [Name], [Price], [ProductID]) VALUES (2, N'MU-050', N'Loud Tunes', 5.00, 50)", lines);
+                Assert.Contains("UPDATE [Category] SET [IsActive] = 1 WHERE [CategoryID] = 2", lines);
+                Assert.Contains("UPDATE [Product] SET [Notes] = '' WHERE [ProductID] = 10", lines);
+                Assert.Contains("UPDATE [Product] SET [Notes] = NULL WHERE [ProductID] = 20", lines);
+                Assert.Contains("INSERT INTO [Product] ([CategoryID], [Code], [Name], [Notes], [Price], [ProductID]) VALUES (2, N'MU-050', N'Loud Tunes', '', 5.00, 50)", lines);
                 Assert.Contains("DELETE FROM [Product] WHERE [ProductID] = 11", lines);
                 int begin = System.Array.IndexOf(lines, "BEGIN TRANSACTION"), commit = System.Array.IndexOf(lines, "COMMIT TRANSACTION");
                 Assert.Contains("ALTER TABLE [Category] NOCHECK CONSTRAINT ALL", lines.Take(begin));
                 Assert.Contains("ALTER INDEX [IX_Product_Code] ON [Product] DISABLE", lines.Take(begin));
                 Assert.Contains("ALTER TABLE [Category] WITH CHECK CHECK CONSTRAINT ALL", lines.Skip(commit));
                 Assert.Contains("ALTER INDEX [IX_Product_Code] ON [Product] REBUILD", lines.Skip(commit));
-                Assert.Equal(3, lines.Count(l => l.StartsWith("UPDATE") || l.StartsWith("INSERT") || l.StartsWith("DELETE")));
+                Assert.Equal(6, lines.Count(l => l.StartsWith("UPDATE") || l.StartsWith("INSERT") || l.StartsWith("DELETE")));
+
+                // On a database that holds the data files' rows, the statements give the source's rows.
+                workspace.Retarget("Copy");
+                workspace.Run(ProjectOperation.Import);
+                workspace.Query(string.Join("\n", lines.Skip(begin + 1).Take(commit - begin - 1)), "Copy");
+                foreach (string sql in new[] { "SELECT * FROM [Category] ORDER BY [CategoryID]", "SELECT * FROM [Product] ORDER BY [ProductID]" })
+                    Assert.Equal(workspace.Rows(sql), workspace.Rows(sql, "Copy"));
             }
         }
 

@@ -71,6 +71,14 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
             new DatabaseImporterExporter(configuration).ExecuteImportExport();
         }
 
+        /// <summary>Points the connector's target connection at another database of this workspace's server.</summary>
+        public void Retarget(string database)
+        {
+            string connector = Path.Combine(Root, "connectors", "Shop.xml");
+            File.WriteAllText(connector, File.ReadAllText(connector).Replace("<TargetConnection DeleteIfExists=\"false\">\n    <ConnectionString Server=\"" + Server + "\" Database=\"Shop\"",
+                "<TargetConnection DeleteIfExists=\"false\">\n    <ConnectionString Server=\"" + Server + "\" Database=\"" + database + "\""));
+        }
+
         /// <summary>A library context on a database of this workspace's server.</summary>
         public DbContext Context(string database = "Shop")
         {

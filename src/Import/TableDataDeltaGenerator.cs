@@ -41,11 +41,14 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                     continue;
                 }
 
-                // A row found by key but differing in any cell becomes one update; a matching row
-                // is skipped.
+                // A row found by key but differing in any column becomes one update; a row whose
+                // cells differ only where one side leaves out a column at its default is skipped.
                 if (!newRecord.Matches(dbRecord))
                 {
-                    string sql = CreateUpdateStatement(table, newRecord, dbRecord);
+                    var updatedValues = GetUpdatedValues(newRecord, dbRecord);
+                    if (updatedValues.Count == 0) continue;
+
+                    string sql = CreateUpdateStatement(table, newRecord, updatedValues);
                     script.UpdateStatements.Add(sql);
                     stats.Updated++;
                     continue;
@@ -83,9 +86,8 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             int i = 0;
             foreach (string key in table.PrimaryKeyColumnNames)
             {
-                // Cell values go into the SQL as they are, so they must already be SQL literals; a
-                // key column missing from Cells throws KeyNotFoundException.
-                string value = record.Cells[key];
+                // A key column missing from Cells throws KeyNotFoundException.
+                string value = Literal(record, key);
                 sb.Append("[" + key + "] = " + value);
                 if (i < table.PrimaryKeyColumnNames.Length - 1)
                 {
@@ -153,7 +155,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
                 if (!string.Equals(value, record.Cells[key]))
                 {
-                    values.Add(key, record.Cells[key]);
+                    values.Add(key, Literal(record, key));
                 }
             }
 
@@ -182,12 +184,8 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// fromRecord, the target row. Those equal the database row's keys because the rows were
         /// matched by key.
         /// </summary>
-        private string CreateUpdateStatement(BrareRio.DataAccess.Schema.Table table, Record fromRecord, Record toRecord)
+        private string CreateUpdateStatement(BrareRio.DataAccess.Schema.Table table, Record fromRecord, IDictionary<string, string> updatedValues)
         {
-            // The target row is passed as "to", so that its columns drive the comparison and its
-            // values are written, as the inserts write the target rows.
-            var updatedValues = GetUpdatedValues(fromRecord, toRecord);
-
             StringBuilder sb = new StringBuilder();
 
             sb.Append("UPDATE [");
@@ -209,7 +207,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             for (int j = 0; j < table.PrimaryKeyColumnNames.Length; j++)
             {
                 string column = table.PrimaryKeyColumnNames[j];
-                string value = fromRecord.Cells[column];
+                string value = Literal(fromRecord, column);
                 sb.Append("[" + column + "] = " + value);
                 if (j < table.PrimaryKeyColumnNames.Length - 1)
                 {
@@ -221,27 +219,49 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         }
 
         /// <summary>
-        /// Iterates the keys of toRecord only, so a column that exists only in the other record is
-        /// never compared. The value written comes from toRecord, the target row.
+        /// Compares every column that either record holds; a column that a record leaves out holds
+        /// its default. The value written comes from toRecord, the target row.
         /// </summary>
-        private static SortedDictionary<string, string> GetUpdatedValues(Record toRecord, Record fromRecord)
+        private SortedDictionary<string, string> GetUpdatedValues(Record toRecord, Record fromRecord)
         {
             SortedDictionary<string, string> values = new SortedDictionary<string, string>();
 
-            foreach (string key in toRecord.Cells.Keys)
+            foreach (string key in toRecord.Cells.Keys.Union(fromRecord.Cells.Keys))
             {
-                string fromCell = fromRecord.GetValueOrDefault(key, null);
-                string toCell = toRecord.GetValueOrDefault(key, null);
+                string fromCell = GetValueOrDefault(fromRecord, key);
+                string toCell = GetValueOrDefault(toRecord, key);
 
                 bool isChanged = !string.Equals(fromCell, toCell);
                 if (isChanged)
                 {
-                    string value = toRecord.Cells[key];
-                    values.Add(key, value);
+                    values.Add(key, toCell);
                 }
             }
 
             return values;
+        }
+
+        /// <summary>
+        /// The SQL literal of a column: the record's cell, else the column's default, else NULL.
+        /// </summary>
+        private string GetValueOrDefault(Record record, string key)
+        {
+            string value;
+            if (!record.Cells.TryGetValue(key, out value) && !TryGetDefaultValueByKey(key, out value))
+            {
+                value = RecordHelpers.NullPlaceHolder;
+            }
+
+            return RecordHelpers.TranscodeValueToSqlLiteral(value);
+        }
+
+        /// <summary>
+        /// Cells hold SQL literals, but for the placeholders of NULL and the empty string, which
+        /// become literals here.
+        /// </summary>
+        private static string Literal(Record record, string key)
+        {
+            return RecordHelpers.TranscodeValueToSqlLiteral(record.Cells[key]);
         }
 
         /// <summary>
@@ -257,7 +277,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             for (int i = 0; i < table.PrimaryKeyColumnNames.Length; i++)
             {
                 string key = table.PrimaryKeyColumnNames[i];
-                string value = record.Cells[key];
+                string value = Literal(record, key);
                 
                 sb.Append("[" + key + "] = " + value);
                 
