@@ -223,6 +223,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
         public sealed class TestConnectionProvider : IConnectionInfoProvider, IConnectionInfo
         {
             private string m_Database = "defaultdb";
+            private bool m_Loaded;
 
             public string Database => m_Database;
             public string HostName => "server-from-provider";
@@ -231,9 +232,10 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
 
             public void Load()
             {
+                m_Loaded = true;
             }
 
-            public string ResolveDatabaseName(string database) => database + "_Resolved";
+            public string ResolveDatabaseName(string database) => m_Loaded ? database + "_Resolved" : database;
 
             public IConnectionInfo GetConnectionInfo() => this;
 

@@ -11,12 +11,6 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
     /// </summary>
     public static class ExternalConfigManager
     {
-        /// <summary>
-        /// Static for the whole process, so Load runs once on the first provider; later providers,
-        /// even of other types, are never loaded.
-        /// </summary>
-        private static bool m_IsExternalConfigPreloaded;
-
         /// <exception cref="InvalidOperationException">External configuration type name improperly configured.</exception>
         public static void Configure(
             DataSourceConnector connector,
@@ -74,11 +68,8 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
 
         private static void Configure(DataSourceConnector connector, IConnectionInfoProvider settings)
         {
-            if (!m_IsExternalConfigPreloaded)
-            {
-                settings.Load();
-                m_IsExternalConfigPreloaded = true;
-            }
+            // Each connector gets a new provider instance, so each one is loaded before use.
+            settings.Load();
 
             string databaseName = settings.ResolveDatabaseName(connector.ExternalConfig.Database);
 
