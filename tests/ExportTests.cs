@@ -106,6 +106,27 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
         }
 
         [Fact]
+        public void AnIncludedTableWithoutWhereClauseIsExportedAndUpgradedWhole()
+        {
+            using (var workspace = new Workspace())
+            {
+                string definition = Path.Combine(workspace.Root, "repository", "Shop", "Definitions", "Catalog.xml");
+                File.WriteAllText(definition, File.ReadAllText(definition).Replace(" InstallOnly=\"true\"", "").Replace("<WhereClause>1 = 1</WhereClause>", ""));
+                workspace.Run(ProjectOperation.Import);
+                workspace.Query("INSERT INTO [Setting] ([SettingName], [Value]) VALUES ('Locale', 'de')");
+                workspace.Run(ProjectOperation.Export);
+
+                JObject setting = JObject.Parse(File.ReadAllText(Path.Combine(workspace.ComponentPath, "Data", "Setting.json")));
+                Assert.Equal(JTokenType.Null, setting["WhereClause"].Type);
+                Assert.Equal(2, setting["Records"].Count());
+
+                workspace.Query("INSERT INTO [Setting] ([SettingName], [Value]) VALUES ('Extra', 'x')");
+                workspace.Run(ProjectOperation.Upgrade);
+                Assert.Equal(new[] { "Currency|EUR", "Locale|de" }, workspace.Rows("SELECT * FROM [Setting] ORDER BY [SettingName]"));
+            }
+        }
+
+        [Fact]
         public void DataDiffWritesTheStatementsForEachDifferenceAndNothingWithout()
         {
             using (var workspace = new Workspace())

@@ -130,10 +130,9 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
         public string TableName => m_TableName;
 
         /// <summary>
-        /// Requires a non-empty resolved where clause, so an included table without one is never
-        /// scripted.
+        /// An included table is scripted whole when its patterns define no where clause.
         /// </summary>
-        public bool ShouldScript => m_EffectivePattern.Include && !string.IsNullOrEmpty(WhereClause);
+        public bool ShouldScript => m_EffectivePattern.Include;
 
         public bool Trim => m_EffectivePattern.Trim;
 

@@ -122,11 +122,12 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 		public string CreateStateColumnDefaultScript()
 		{
 			// All rows start as Default. Rows in this table's scope become Dirty. Any row still
-			// Dirty when deletes run is removed, so in scope means "owned by this data".
+			// Dirty when deletes run is removed, so in scope means "owned by this data". Without a
+			// where clause every row is in scope.
 			return string.Format(@"
                     UPDATE [{0}] SET [{1}] = {2}
                     UPDATE [{0}] SET [{1}] = {3} WHERE {4}
-            ", TableData.TableName, RecordStateColumnName, (int)RecordState.Default, (int)RecordState.Dirty, TableData.WhereClause);
+            ", TableData.TableName, RecordStateColumnName, (int)RecordState.Default, (int)RecordState.Dirty, string.IsNullOrWhiteSpace(TableData.WhereClause) ? "1 = 1" : TableData.WhereClause);
 		}
 
 		/// <summary>
