@@ -65,9 +65,9 @@ namespace BrareRio.DatabaseVersioning.Library.Export
             TraceTableNameDebug(table.Name);
 
             ScriptingOptions scriptingOptions = GetScriptingOptions();
-            // The target version comes from the source database's version, so scripts match that
+            // The target version is the source server's major version, so scripts match that
             // server.
-            var serverVersion = new ServerVersion(database.Version, 0);
+            var serverVersion = new ServerVersion(database.Parent.Version.Major, 0);
             scriptingOptions.SetTargetServerVersion(serverVersion);
 
             StringCollection scripts = table.Script(scriptingOptions);
