@@ -43,6 +43,28 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
         }
 
         [Fact]
+        public void TheHighestRecordedVersionIsCurrentAndPendingDeltasRunInVersionOrder()
+        {
+            using (var workspace = new Workspace())
+            {
+                workspace.Run(ProjectOperation.Import);
+                workspace.Run(ProjectOperation.Update);
+                workspace.Query("DELETE FROM [DatabaseVersionLog] WHERE [MinorReleaseNumber] = '00' AND [PointReleaseNumber] = '0001'");
+                workspace.Query("INSERT INTO [DatabaseVersionLog] ([MajorReleaseNumber], [MinorReleaseNumber], [PointReleaseNumber], [InstallScript]) VALUES ('01', '00', '0001', '01.00.0001.sql')");
+                File.WriteAllText(Path.Combine(Deltas(workspace), "01.02.9.AddColour.sql"), "ALTER TABLE [Product] ADD [Colour] [nvarchar](20) NULL\nGO\n");
+                File.WriteAllText(Path.Combine(Deltas(workspace), "01.02.10.PaintRed.sql"), "UPDATE [Product] SET [Colour] = 'red'\nGO\n");
+
+                workspace.Tracer.Lines.Clear();
+                workspace.Run(ProjectOperation.Update);
+
+                Assert.Contains(workspace.Tracer.Lines, line => line.Contains("01.00.0001 - 01.00.0001 on "));
+                Assert.Equal(new[] { "01.02.9.AddColour.sql", "01.02.10.PaintRed.sql" },
+                    workspace.Rows("SELECT [InstallScript] FROM [DatabaseVersionLog] WHERE [MinorReleaseNumber] = '02' ORDER BY [DatabaseVersionLogID]"));
+                Assert.Equal(new[] { "red" }, workspace.Rows("SELECT DISTINCT [Colour] FROM [Product]").Distinct());
+            }
+        }
+
+        [Fact]
         public void AFailingDeltaStopsTheRunAndIsNotRecorded()
         {
             using (var workspace = new Workspace())

@@ -89,10 +89,10 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// </summary>
         private DatabaseVersionLogItem GetCurrentVersionLogItem()
         {
-            // The current version is the last row returned. The query has no ORDER BY, so this
-            // relies on the order in which the server returns rows. When the table is empty, a
-            // default version is used, which every candidate compares against.
-            return DatabaseVersionLogs.Any() ? DatabaseVersionLogs.Last() : new DatabaseVersionLogItem();
+            // The current version is the highest one recorded, whatever order the server returns
+            // the rows in. When the table is empty, a default version is used, which every
+            // candidate compares against.
+            return DatabaseVersionLogs.Any() ? DatabaseVersionLogs.MaxBy(item => item.Version) : new DatabaseVersionLogItem();
         }
 
         /// <summary>
@@ -308,11 +308,11 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                     return fileNameWithoutExtension;
                 }
 
-                // The prefix is the version text followed by a dot. When the script name starts
-                // with it, ignoring case, that prefix is removed from the shown name.
+                // The prefix is the version text followed by a dot. When the name without its
+                // extension starts with it, ignoring case, that prefix is removed from the shown name.
                 string expected = string.Format("{0}.", Version);
 
-                if (InstallScript.StartsWithNoCase(expected))
+                if (fileNameWithoutExtension.StartsWithNoCase(expected))
                 {
                     fileNameWithoutExtension = fileNameWithoutExtension.Substring(expected.Length);
                 }

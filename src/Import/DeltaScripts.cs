@@ -40,7 +40,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             using (new TraceContext(Configuration.Tracer))
                 foreach (var delta in DeltasToInstall)
                 {
-                    // Deltas run in file name order, which for xx.yy.zzzz names is version order.
+                    // Deltas run in version order, whatever order their file names sort in.
                     var filePath = GetFilePath(delta.InstallScript);
                     TraceScriptNameMessage(delta);
 
@@ -100,6 +100,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                 deltaLogItems.Add(deltaLogItem);
             }
 
+            deltaLogItems.Sort((left, right) => left.Version.CompareTo(right.Version));
             return deltaLogItems;
         }
 
