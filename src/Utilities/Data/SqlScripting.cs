@@ -167,7 +167,7 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data
             {
                 // Subtracting days from GETDATE gives dates from about 1 to 100 years back, e.g.
                 // 365 + 0.5 * 36135 days.
-                return "GETDATE() - ((1 * 365) + RAND() * (99 * 365))";
+                return "GETDATE() - ((1 * 365) + RAND(CHECKSUM(NEWID())) * (99 * 365))";
             }
             if (column.IsIntegerData)
             {
