@@ -204,8 +204,8 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
             Assert.Throws<System.ArgumentNullException>(() => StatementInterpolator.InterpolateStatementWithColumnNamesFromTable(" ", "T"));
 
             var names = new Dictionary<string, string> { { "Src", "{@cb_TargetDbName}" } };
-            Assert.Equal("SELECT * FROM [{@cb_TargetDbName}].dbo.A JOIN {@cb_TargetDbName}..B ON 1 = 1 JOIN [MySrc].dbo.C",
-                DefinitionSubstitute.SubstituteDatabaseNames("SELECT * FROM [src].dbo.A JOIN Src..B ON 1 = 1 JOIN [MySrc].dbo.C", names));
+            Assert.Equal("SELECT * FROM [{@cb_TargetDbName}].dbo.A JOIN {@cb_TargetDbName}..B ON 1 = 1 JOIN [MySrc].dbo.C JOIN MySrc.dbo.D ON 1 = 1",
+                DefinitionSubstitute.SubstituteDatabaseNames("SELECT * FROM [src].dbo.A JOIN Src..B ON 1 = 1 JOIN [MySrc].dbo.C JOIN MySrc.dbo.D ON 1 = 1", names));
         }
 
         [Fact]
