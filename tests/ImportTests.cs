@@ -105,7 +105,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                     "CREATE TABLE [dbo].[Order](", "\t[OrderID] [int] NOT NULL,", "\t[Total] [money] NOT NULL", ") ON [PRIMARY]", "GO",
                     "ALTER TABLE [dbo].[Order] ADD CONSTRAINT [PK_Order] PRIMARY KEY CLUSTERED ([OrderID] ASC)", go +
                     "ALTER TABLE [dbo].[Order] ADD  CONSTRAINT [DF_Order_Total]  DEFAULT ((0)) FOR [Total]", go +
-                    "CREATE NONCLUSTERED INDEX [IX_Order_Total] ON [dbo].[Order] ([Total] ASC)", go));
+                    "CREATE NONCLUSTERED INDEX [IX_Order_Total] ON [dbo].[Order] ([Total] ASC)", "GO"));
                 workspace.Query("CREATE DATABASE [Shop]", "master");
 
                 var script = new TableObjectScript(new NullTracer(), file);
@@ -124,7 +124,7 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                     Assert.Equal(new[] { "OrderID" }, context.TransactionSchema.GetTableByName("Order").PrimaryKeyColumnNames);
                 }
 
-                File.AppendAllText(file, "ALTER TABLE [dbo].[Order] ADD CONSTRAINT [PK_Again] PRIMARY KEY ([Total])" + Environment.NewLine + go);
+                File.AppendAllText(file, Environment.NewLine + "ALTER TABLE [dbo].[Order] ADD CONSTRAINT [PK_Again] PRIMARY KEY ([Total])" + Environment.NewLine + go);
                 var twice = Assert.Throws<InvalidOperationException>(() => new TableObjectScript(new NullTracer(), file));
                 Assert.Equal("[dbo].[Order]", twice.Data["Table"]);
             }

@@ -160,7 +160,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// </summary>
         private void ParseScript()
         {
-            StreamReader reader = new StreamReader(FilePath);            
+            using (StreamReader reader = new StreamReader(FilePath))
             while (reader.Peek() != -1)
             {
                 string line = reader.ReadLine();
@@ -176,13 +176,14 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         }
 
         /// <summary>
-        /// Everything after the table's GO is split on "GO" followed by a newline. A block is a
+        /// Everything after the table's GO is split on "GO" followed by a newline; a final GO needs
+        /// no newline after it. A block is a
         /// primary key if it contains "PRIMARY KEY", otherwise a default if it contains " DEFAULT
         /// ", otherwise a constraint or index. These checks are case-sensitive.
         /// </summary>
         private void CaptureConstraints(StreamReader tableScriptFileReader)
         {
-            string constraints = tableScriptFileReader.ReadToEnd();
+            string constraints = tableScriptFileReader.ReadToEnd().TrimEnd() + Environment.NewLine;
 
             // Split the scripts by GO statements.
             var splitItems = new [] { "GO" + Environment.NewLine };

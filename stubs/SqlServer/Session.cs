@@ -116,6 +116,9 @@ namespace BrareRio.StandIns.SqlServer
             var script = (TSqlScript)parser.Parse(new StringReader(sql), out IList<ParseError> errors);
             if (errors.Count > 0)
                 throw SqlErrors.Create(102, $"Incorrect syntax near line {errors[0].Line}: {errors[0].Message}");
+            // GO separates batches in client tools only; the server refuses it.
+            if (script.ScriptTokenStream.Any(token => token.TokenType == TSqlTokenType.Go))
+                throw SqlErrors.Create(102, "Incorrect syntax near 'GO'.");
             string outerText = m_Text;
             m_Text = sql;
             try
