@@ -103,8 +103,8 @@ namespace BrareRio.DatabaseVersioning.Library.Tests
                 Assert.True(header.ShouldScript);
                 Assert.False(configuration.GetTableConfig("Customer").ShouldScript);
 
-                tables.Add(new Pattern { Expression = "Orde*" });
-                Assert.Throws<ArgumentException>(() => configuration.GetTableConfig("OrderLines"));
+                tables.Add(new Pattern { Expression = "*eader", Include = true, WhereClause = "5 = 5" });
+                Assert.Equal("5 = 5", configuration.GetTableConfig("ORDERHEADER").WhereClause);
             }
         }
 

@@ -23,16 +23,9 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             m_TableName = tableName;
 
             // Patterns are applied shortest expression first, so a longer, more specific pattern
-            // overrides scalar settings set by a shorter one. Two patterns with the same
-            // expression length make Add throw.
-            SortedDictionary<int, Pattern> sortedOn = new SortedDictionary<int, Pattern>();
-            foreach (Pattern includePattern in includePatterns)
-                {
-                int key = includePattern.Expression.Length;
-                sortedOn.Add(key, includePattern);
-                }
-
-            foreach (Pattern pattern in sortedOn.Values)
+            // overrides scalar settings set by a shorter one. Patterns with the same expression
+            // length apply in the order they are defined.
+            foreach (Pattern pattern in includePatterns.OrderBy(includePattern => includePattern.Expression.Length))
                 {
                 UpdatePattern(pattern);
                 }
