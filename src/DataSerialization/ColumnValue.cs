@@ -40,6 +40,10 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
 
         public string ToEqualityPredicate()
         {
+            // NULL never equals anything, so a NULL value is matched with IS NULL.
+            if (LiteralValue.Equals("NULL", System.StringComparison.OrdinalIgnoreCase))
+                return $"{Identifier} IS NULL";
+
             return $"{Identifier} = {LiteralValue}";
         }
 

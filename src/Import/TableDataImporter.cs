@@ -498,13 +498,13 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         /// <summary>
         /// A default applies only when the record itself does not name the column. The name match
-        /// is case-sensitive, because the list is a plain List&lt;string&gt;.
+        /// ignores case, as column names do.
         /// </summary>
         private void AddDefaultValues(Table table, List<string> columns, IList<ColumnValue> insertColumns, IList<ColumnValue> updateOnInstallColumns, IList<ColumnValue> updateColumns)
         {
             foreach (var defaultColumn in TableData.Defaults)
             {
-                if (!columns.Contains(defaultColumn.Key))
+                if (!columns.Contains(defaultColumn.Key, StringComparer.OrdinalIgnoreCase))
                 {
                     AddDefaultValue(table, insertColumns, updateOnInstallColumns, updateColumns, defaultColumn);
                 }
