@@ -177,9 +177,9 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         /// <summary>
         /// Everything after the table's GO is split on "GO" followed by a newline; a final GO needs
-        /// no newline after it. A block is a
-        /// primary key if it contains "PRIMARY KEY", otherwise a default if it contains " DEFAULT
-        /// ", otherwise a constraint or index. These checks are case-sensitive.
+        /// no newline after it. A block is a primary key if it contains "PRIMARY KEY", otherwise a
+        /// default if it contains " DEFAULT ", otherwise a constraint or index. These checks are
+        /// case-sensitive.
         /// </summary>
         private void CaptureConstraints(StreamReader tableScriptFileReader)
         {
