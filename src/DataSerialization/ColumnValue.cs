@@ -41,7 +41,7 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
         public string ToEqualityPredicate()
         {
             // NULL never equals anything, so a NULL value is matched with IS NULL.
-            if (LiteralValue.Equals("NULL", System.StringComparison.OrdinalIgnoreCase))
+            if (LiteralValue.Equals(SqlScripting.NullLiteral, System.StringComparison.OrdinalIgnoreCase))
                 return $"{Identifier} IS NULL";
 
             return $"{Identifier} = {LiteralValue}";

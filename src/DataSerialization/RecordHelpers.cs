@@ -1,4 +1,5 @@
 using System;
+using BrareRio.DatabaseVersioning.Library.Utilities.Data;
 using BrareRio.Utilities.Contracts;
 using BrareRio.Utilities.Exceptions;
 
@@ -18,10 +19,10 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             // Matched case-insensitively; any other value is returned unchanged, with no quoting
             // or escaping added.
             if (serialized.Equals(NullPlaceHolder, StringComparison.OrdinalIgnoreCase))
-                return "NULL";
+                return SqlScripting.NullLiteral;
 
             if (serialized.Equals(EmptyStringPlaceHolder, StringComparison.OrdinalIgnoreCase))
-                return "''";
+                return SqlScripting.EmptyAnsiStringLiteral;
 
             return serialized;
         }

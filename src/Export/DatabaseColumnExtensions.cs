@@ -5,6 +5,7 @@ namespace BrareRio.DatabaseVersioning.Library.Export
     using System.Globalization;
     using System.Linq;
     using DataAccess.Schema;
+    using DataSerialization;
     using Utilities.Data;
 
     internal static class DatabaseColumnExtensions
@@ -24,14 +25,14 @@ namespace BrareRio.DatabaseVersioning.Library.Export
 
             if (value is DBNull && columnDefault.Type == ColumnDefaultType.None)
             {                
-                pair = $"[{column.Name}]={"{@cb_null}"}";
+                pair = $"[{column.Name}]={RecordHelpers.NullPlaceHolder}";
                 return true;
             }
 
             // Empty character data is written as a placeholder so it can be told apart from a missing value.
             if (value.GetType() != typeof (DBNull) && column.IsCharacterData && value.ToString().Length == 0)
             {
-                pair = $"[{column.Name}]={"{@cb_emptystring}"}";
+                pair = $"[{column.Name}]={RecordHelpers.EmptyStringPlaceHolder}";
                 return true;
             }
 

@@ -103,9 +103,9 @@ namespace BrareRio.DatabaseVersioning.Library.Export
                 {
                     columnDefault.Key = column.Name;
                     string value = column.CleanDefaultValue();
-                    // An empty or missing default is written as the "{@cb_null}" token so it stays
+                    // An empty or missing default is written as the NULL placeholder so it stays
                     // distinct from an empty-string value.
-                    columnDefault.Value = string.IsNullOrEmpty(value) ? "{@cb_null}"
+                    columnDefault.Value = string.IsNullOrEmpty(value) ? RecordHelpers.NullPlaceHolder
                                                                       : column.DataFormat(value);
                     DataHolder.AddDefault(columnDefault);
                 }

@@ -458,7 +458,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             var equalityList = ColumnSpecs.Where(spec => { return !spec.Value.InsertValue; })
                 .Select(spec =>
                 {
-                    return string.Format("[{0}] = {1}", spec.Key, "NULL");
+                    return string.Format("[{0}] = {1}", spec.Key, SqlScripting.NullLiteral);
                 }).ToList();
 
             // With no such column, no statement is added, and the stage is skipped as empty.
