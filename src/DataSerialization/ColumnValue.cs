@@ -26,7 +26,7 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
                 // The decoded name is computed once on first use and cached.
                 if (m_Name == null)
                 {
-                    m_Name = SqlHelpers.DecodeDelimitedIdentiferPart(Identifier);
+                    m_Name = SqlHelpers.DecodeDelimitedIdentifierPart(Identifier);
                 }
 
                 return m_Name;

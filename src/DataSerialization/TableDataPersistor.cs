@@ -179,9 +179,9 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             if (String.IsNullOrEmpty(subdirectory)) return;
 
             var rootDirectory = GetDataDirectory(this.Configuration);
-            var propsedSubdirectory = Path.Combine(rootDirectory, subdirectory);
+            var proposedSubdirectory = Path.Combine(rootDirectory, subdirectory);
 
-            DirectoryHelpers.CreateIfNotExists(propsedSubdirectory);
+            DirectoryHelpers.CreateIfNotExists(proposedSubdirectory);
         }
 
         private string GetFilePath(string table, string subdirectory = "")

@@ -69,7 +69,7 @@ namespace BrareRio.DatabaseVersioning.Library.Export
                 definition = SqlScripting.FormatSql(definition);
                 // Trimming runs after formatting so whitespace the formatter adds at either end is
                 // removed too.
-                definition = TrimUnecessaryCharacters(definition);
+                definition = TrimUnnecessaryCharacters(definition);
 
                 writer.Write(definition);
             }
@@ -133,7 +133,7 @@ namespace BrareRio.DatabaseVersioning.Library.Export
             return path;
         }
 
-        private static string TrimUnecessaryCharacters(string definition)
+        private static string TrimUnnecessaryCharacters(string definition)
         {
             char[] charactersToTrim = { '\r', '\n', ' ' };
             definition = definition.TrimStart(charactersToTrim);

@@ -48,7 +48,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void PrepareDatabase()
         {
-            TracePeparingDatabaseMessage();
+            TracePreparingDatabaseMessage();
 
             var creator = new DatabaseCreator(this.Configuration);
             using (new TraceContext(this.Configuration.Tracer))
@@ -260,7 +260,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             }
         }
 
-        private void TracePeparingDatabaseMessage()
+        private void TracePreparingDatabaseMessage()
         {
             const string Message = "Preparing database.";
 

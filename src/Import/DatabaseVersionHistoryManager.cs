@@ -101,7 +101,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// <param name="context">Database context that provides the data access to the database.</param>
         private IEnumerable<DatabaseVersionLogItem> GetLogItems(DbContext context)
         {
-            string statement = GetSqlStatemenet();
+            string statement = GetSqlStatement();
             var result = context.Query(statement);
 
             // The version columns are stored as zero-padded varchar, such as "01" or "0003", so
@@ -131,7 +131,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// <summary>
         /// Gets a sql statement with which one can select database version log records.
         /// </summary>
-        private string GetSqlStatemenet()
+        private string GetSqlStatement()
         {
             return string.Format(@"
                     SELECT

@@ -531,7 +531,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private static ColumnValue CreateColumnValue(TableDataDefault defaultColumn)
         {
-            var encodedKey = SqlHelpers.EncodeToDelimitedIdentiferPart(defaultColumn.Key);
+            var encodedKey = SqlHelpers.EncodeToDelimitedIdentifierPart(defaultColumn.Key);
 			var encodedValue = RecordHelpers.TranscodeValueToSqlLiteral(defaultColumn.Value);
 			return new ColumnValue(encodedKey, encodedValue);
         }
@@ -737,7 +737,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private static ColumnValue CreateRecordStateValue(RecordState state)
         {
-            var name = SqlHelpers.EncodeToDelimitedIdentiferPart(RecordStateColumnName);
+            var name = SqlHelpers.EncodeToDelimitedIdentifierPart(RecordStateColumnName);
             var value = ((int)state).ToString(CultureInfo.InvariantCulture);
             return new ColumnValue(name, value);
         }
@@ -825,11 +825,11 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             private void Notify(int total, int executed)
             {
                 // This divides executed by total, so 1000 of 2500 prints as 40.00 %.
-                var percenatge = ((double)executed / total);
+                var percentage = ((double)executed / total);
                 var message = 
                     Embed.Into("Executed #Count# (#Percentage#) deltas.")
                         .Value("Count", executed)
-                        .Value("Percentage", percenatge.ToString("P"));
+                        .Value("Percentage", percentage.ToString("P"));
 
                 message.Emit(Tracer.Debug);
             }

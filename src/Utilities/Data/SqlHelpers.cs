@@ -35,7 +35,7 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data
             return value.Replace("'", "''");
         }
 
-        public static string DecodeDelimitedIdentiferPart(string identifier)
+        public static string DecodeDelimitedIdentifierPart(string identifier)
         {
             string result;
 
@@ -54,7 +54,7 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data
             return result;
         }
 
-        public static string EncodeToDelimitedIdentiferPart(string name)
+        public static string EncodeToDelimitedIdentifierPart(string name)
         {
             // Names containing a bracket are double-quoted instead, which relies on
             // QUOTED_IDENTIFIER being on; quotes in the name are not escaped.
