@@ -29,14 +29,14 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             Require.Arg("connector", connector).NotNull();
             Require.Arg("typeName", typeName).NotNull();
 
-            IConnectionInfoProvider settings;
-            Type settingType;
+            IConnectionInfoProvider provider;
+            Type providerType;
 
             try
             {
                 // throwOnError is true, so a bad name is reported by the catch below instead of
                 // giving a null type.
-                settingType = Type.GetType(typeName, true);
+                providerType = Type.GetType(typeName, true);
             }
             catch (Exception exception)
             {
@@ -47,7 +47,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             {
                 // The cast throws InvalidCastException if the type does not implement the
                 // interface; that case is not caught here.
-                settings = (IConnectionInfoProvider) Activator.CreateInstance(settingType);
+                provider = (IConnectionInfoProvider) Activator.CreateInstance(providerType);
             }
             catch (System.Reflection.TargetInvocationException exception)
             {
@@ -63,42 +63,42 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
                 throw inner;
             }
 
-            Configure(connector, settings);
+            Configure(connector, provider);
         }
 
-        private static void Configure(DataSourceConnector connector, IConnectionInfoProvider settings)
+        private static void Configure(DataSourceConnector connector, IConnectionInfoProvider provider)
         {
             // Each connector gets a new provider instance, so each one is loaded before use.
-            settings.Load();
+            provider.Load();
 
-            string databaseName = settings.ResolveDatabaseName(connector.ExternalConfig.Database);
+            string databaseName = provider.ResolveDatabaseName(connector.ExternalConfig.Database);
 
             // Source and target share one Connection instance; the system connection leaves the
             // database out, so the provider's default is used.
-            Connection connection = CreateConnection(settings, databaseName);
+            Connection connection = CreateConnection(provider, databaseName);
             connector.SourceConnection = connection;
             connector.TargetConnection = connection;
 
-            connector.SystemConnection = CreateConnection(settings);
+            connector.SystemConnection = CreateConnection(provider);
         }
 
         /// <summary>
         ///     Creates the <see cref="Connection" />.
         /// </summary>
-        /// <param name="settings">The connection info provider.</param>
+        /// <param name="provider">The connection info provider.</param>
         /// <param name="database">The database name to override the one in the connection string.</param>
         /// <returns>The new <see cref="Connection" />.</returns>
-        private static Connection CreateConnection(IConnectionInfoProvider settings, string database = null)
+        private static Connection CreateConnection(IConnectionInfoProvider provider, string database = null)
         {
             IConnectionInfo info;
 
             if (string.IsNullOrEmpty(database))
             {
-                info = settings.GetConnectionInfo();
+                info = provider.GetConnectionInfo();
             }
             else
             {
-                info = settings.GetConnectionInfo(database);
+                info = provider.GetConnectionInfo(database);
             }
 
             return new Connection

@@ -309,7 +309,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
         /// Same matching rules as GetApplicablePatterns, but for views, procedures, functions and
         /// synonyms.
         /// </summary>
-        private static List<DatabaseObject> GetApplicableObjects(IEnumerable<DatabaseObject> objects, string viewName)
+        private static List<DatabaseObject> GetApplicableObjects(IEnumerable<DatabaseObject> objects, string objectName)
         {
             var objectsConfigs = new List<DatabaseObject>();
             foreach (DatabaseObject config in objects) {
@@ -320,23 +320,23 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
                     }
                     else if (EnclosedWithWildcards(expression)) {
                         string expr = expression.Replace(Wildcard, "");
-                        if (viewName.IndexOfNoCase(expr) >= 0) {
+                        if (objectName.IndexOfNoCase(expr) >= 0) {
                             objectsConfigs.Add(config);
                         }
                     }
                     else if (StartsWithWildcard(expression)) {
                         string expr = expression.Substring(1);
-                        if (viewName.EndsWithNoCase(expr)) {
+                        if (objectName.EndsWithNoCase(expr)) {
                             objectsConfigs.Add(config);
                         }
                     }
                     else if (EndsWithWildcard(expression)) {
                         string expr = expression.Substring(0, expression.Length - 1);
-                        if (viewName.StartsWithNoCase(expr)) {
+                        if (objectName.StartsWithNoCase(expr)) {
                             objectsConfigs.Add(config);
                         }
                     }
-                    else if (viewName.EqualsNoCase(expression)) {
+                    else if (objectName.EqualsNoCase(expression)) {
                         objectsConfigs.Add(config);
                     }
                 }

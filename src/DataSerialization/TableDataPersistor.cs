@@ -19,8 +19,8 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
         private readonly ProjectConfiguration Configuration;
         private readonly string FileExtension;
         private readonly TableDataPersistorFileType FileType;
-        private const string Extension = "xml";
-        private const string JSON_Extension = "json";
+        private const string XmlExtension = "xml";
+        private const string JsonExtension = "json";
         private const string DataDirectoryName = "Data";
 
         /// <summary>
@@ -33,11 +33,11 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             this.FileType = fileType;
             if (this.FileType == TableDataPersistorFileType.XML)
             {
-                FileExtension = Extension;
+                FileExtension = XmlExtension;
             }
             else
             {
-                FileExtension = JSON_Extension;
+                FileExtension = JsonExtension;
             }
         }
 
@@ -187,14 +187,14 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
         private string GetFilePath(string table, string subdirectory = "")
         {
             bool requiresRename;
-            string sFilePath = DataDirectory;
+            string directory = DataDirectory;
             if (!string.IsNullOrWhiteSpace(subdirectory))
             {
-                sFilePath = Path.Combine(DataDirectory, subdirectory);
+                directory = Path.Combine(DataDirectory, subdirectory);
             }
             // The table name may be changed to form a valid file name. The rename is reported so
             // that the file can be matched to its table.
-            string file = FileHelpers.GetValidFilePath(table, sFilePath, this.FileExtension, out requiresRename);
+            string file = FileHelpers.GetValidFilePath(table, directory, this.FileExtension, out requiresRename);
 
             if (requiresRename)
             {
@@ -225,10 +225,10 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             string directory = GetDataDirectory(configuration);
             DirectoryHelpers.CreateIfNotExists(directory);
 
-            string pattern = FileHelpers.GetPatternByExtension(Extension);
+            string pattern = FileHelpers.GetPatternByExtension(XmlExtension);
             DirectoryHelpers.DeleteFiles(directory, pattern);
 
-            pattern = FileHelpers.GetPatternByExtension(JSON_Extension);
+            pattern = FileHelpers.GetPatternByExtension(JsonExtension);
             DirectoryHelpers.DeleteFiles(directory, pattern);
 
             DirectoryHelpers.DeleteFolders(directory);

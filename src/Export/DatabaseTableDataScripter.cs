@@ -38,10 +38,10 @@ namespace BrareRio.DatabaseVersioning.Library.Export
 
         public void ScriptData()
         {
-            var components = Configuration.ComponentDefinition;
+            var definition = Configuration.ComponentDefinition;
             // Existing data files are kept when no tables are configured, since the clear step is
             // skipped.
-            if (!components.Tables.Any()) return;
+            if (!definition.Tables.Any()) return;
 
             // Old files are cleared first so tables or groups that no longer exist leave no stale
             // files.

@@ -181,7 +181,7 @@ namespace BrareRio.DatabaseVersioning.Library.Export
         {
             Table table = Context.TransactionSchema.GetTableByName(m_TableConfig.TableName);
             bool first = true;
-            string commaOrEmpty = "";
+            string orderBy = "";
 
             // Need to sort these to guarentee uniformity.
             var sortedColumns = (string[])table.PrimaryKeyColumnNames.Clone();
@@ -195,13 +195,13 @@ namespace BrareRio.DatabaseVersioning.Library.Export
                 }
                 else
                 {
-                    commaOrEmpty += ",";
+                    orderBy += ",";
                 }
 
-                commaOrEmpty = commaOrEmpty + "[" + columnName + "]";
+                orderBy = orderBy + "[" + columnName + "]";
             }
 
-            return commaOrEmpty;
+            return orderBy;
         }
 
         public DbContext Context { get; private set; }

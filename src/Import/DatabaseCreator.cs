@@ -105,13 +105,13 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         {
             using (DbContext context = this.Configuration.CreateDbContext())
             {
-                int id = context.Query("\r\n" +
+                int tableCount = context.Query("\r\n" +
                     "                SELECT COUNT(*)\r\n" +
                     "                FROM [sys].[tables]\r\n" +
                     "                WHERE is_ms_shipped = 0\r\n" +
                     "            ").AsScalar<int>();
 
-                return id == 0;
+                return tableCount == 0;
             }
         }
 

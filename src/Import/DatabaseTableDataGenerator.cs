@@ -304,12 +304,12 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         public void Convert()
         {
-            IList<TableDataSerializer> writers = GetTableDatas().ToList();
+            IList<TableDataSerializer> serializers = GetXmlTableData().ToList();
 
             TracePreparingForTableDataConvertMessage();
 
             TraceConvertingTableDataMessage();
-            Convert(writers);
+            Convert(serializers);
 
             TraceFinalizingTableDataConvertMessage();
         }
@@ -333,7 +333,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             }
         }
 
-        private IEnumerable<TableDataSerializer> GetTableDatas()
+        private IEnumerable<TableDataSerializer> GetXmlTableData()
         {
             // Conversion reads the XML files and writes them back through a JSON persistor.
             var persistor = new TableDataPersistor(Configuration, TableDataPersistorFileType.XML);

@@ -172,9 +172,9 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             // formatted file-name exception.
             var major = Convert.ToInt32(fileNamePieces[0]);
             var minor = Convert.ToInt32(fileNamePieces[1]);
-            var build = Convert.ToInt32(fileNamePieces[2]);
+            var sequence = Convert.ToInt32(fileNamePieces[2]);
 
-            var version = new DeltaScriptVersion(major, minor, build);
+            var version = new DeltaScriptVersion(major, minor, sequence);
 
             return version;
         }

@@ -137,7 +137,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
             int numberOfFailures;
             bool hasFailures;
-            var lastFailurePrintOut = -1;
+            var lastNumberOfFailures = -1;
 
             using (new TraceContext(Configuration.Tracer))
                 do
@@ -147,8 +147,8 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                     // The loop ends either when nothing fails or when a pass fails on exactly as
                     // many objects as the pass before it. For example, failures of 5, 2, 2 stop
                     // after the third pass with two objects left.
-                    hasFailures = hasFailures && numberOfFailures != lastFailurePrintOut; // Stop once a pass makes no progress.
-                    lastFailurePrintOut = numberOfFailures;
+                    hasFailures = hasFailures && numberOfFailures != lastNumberOfFailures; // Stop once a pass makes no progress.
+                    lastNumberOfFailures = numberOfFailures;
                 } while (hasFailures);
 
             // Any objects still failing after the last pass cause an exception that carries each

@@ -56,11 +56,11 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             }
 
             // dbRecord is only an out slot here; the match found in the target is not used.
-            foreach (Record dbRecord2 in TableData.Records)
+            foreach (Record currentRecord in TableData.Records)
             {
-                if (!TryGetRecordByRecord(target, table, dbRecord2, out dbRecord))
+                if (!TryGetRecordByRecord(target, table, currentRecord, out dbRecord))
                 {
-                    string sql = CreateDeleteStatement(table, dbRecord2);
+                    string sql = CreateDeleteStatement(table, currentRecord);
                     script.DeleteStatements.Add(sql);
                     stats.Deleted++;
                     continue;

@@ -248,7 +248,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         private bool TryExecuteStatementBatch(TableDataScriptCollection statements, int batchSize, Status status)
         {
             List<TableDataScript> batch;
-            var executed = GetBatch(statements, batchSize, out batch);
+            var batchId = GetBatch(statements, batchSize, out batch);
 
             var batchSQL = BuildBatchSQLStatement(batch);
             try
@@ -291,9 +291,9 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                 }
             }
 
-            // The count GetBatch returned is what gets marked complete, while progress counts the
+            // The batch GetBatch issued is what gets marked complete, while progress counts the
             // statements actually sent.
-            statements.MarkBatchComplete(executed);
+            statements.MarkBatchComplete(batchId);
             status.Executed += batch.Count;
 
             return true;
@@ -304,9 +304,9 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             // The batch size is clamped to the collection size, so a batch of 8 against 3
             // statements asks for 3.
             var takeSize = batchSize > statements.Count ? statements.Count : batchSize;
-            var returnedCount = 0;
-            batch = statements.GetSortedBatch(takeSize, out returnedCount);
-            return returnedCount;
+            var batchId = 0;
+            batch = statements.GetSortedBatch(takeSize, out batchId);
+            return batchId;
         }
 
         private static string BuildBatchSQLStatement(List<TableDataScript> batch)
@@ -446,8 +446,8 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             //Add a nonsensical update to help avoid this
             if (deltaScript.InsertStatements.Count > 0)
             {
-                var UQConstraintUpdateStatement = CreateGibberishUpdateForDirtyRecords();
-                deltaScript.UniqueConstraintOverrideStatements.Add(UQConstraintUpdateStatement);
+                var uniqueConstraintUpdateStatement = CreateGibberishUpdateForDirtyRecords();
+                deltaScript.UniqueConstraintOverrideStatements.Add(uniqueConstraintUpdateStatement);
             }
         }
 

@@ -14,10 +14,10 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Xml
 		public static void Serialize<T>(T instance, string file)
 		{
 			FileHelpers.DeleteIfExists(file);
-			var s = new JsonSerializer();
+			var serializer = new JsonSerializer();
 			using (TextWriter textWriter = new StreamWriter(file, false, Encoding.UTF8))
 			using (JsonTextWriter jsonWriter = new JsonTextWriter(textWriter) { Formatting = Formatting.Indented, Indentation = 2, IndentChar = ' ' })
-				s.Serialize(jsonWriter, instance);
+				serializer.Serialize(jsonWriter, instance);
 		}
 
 		/// <summary>

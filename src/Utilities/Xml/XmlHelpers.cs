@@ -13,11 +13,11 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Xml
 		public static void Serialize<T>(T instance, string file)
 		{
 			FileHelpers.DeleteIfExists(file);
-			var s = new XmlSerializer(typeof (T));
+			var serializer = new XmlSerializer(typeof (T));
 			var settings = new XmlWriterSettings {Indent = true};
 			using (var writer = XmlWriter.Create(file, settings))
 			{
-				s.Serialize(writer, instance);
+				serializer.Serialize(writer, instance);
 			}
 		}
 

@@ -55,9 +55,9 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema
         public static IEnumerable<Procedure> GetProcedures(this DbContext context)
         {
             var result = new List<Procedure>();
-            foreach (var viewName in GetProcedureNames(context))
+            foreach (var procedureName in GetProcedureNames(context))
             {
-                result.Add(context.TransactionSchema.GetProcedureByName(viewName));
+                result.Add(context.TransactionSchema.GetProcedureByName(procedureName));
             }
             return result;
         }
@@ -74,9 +74,9 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema
         public static IEnumerable<Function> GetFunctions(this DbContext context)
         {
             var result = new List<Function>();
-            foreach (var viewName in GetFunctionNames(context))
+            foreach (var functionName in GetFunctionNames(context))
             {
-                result.Add(context.TransactionSchema.GetFunctionByName(viewName));
+                result.Add(context.TransactionSchema.GetFunctionByName(functionName));
             }
             return result;
         }
@@ -132,9 +132,9 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema
         /// </summary>
         public static void EnableConstraints<T>(this DbContext context, IEnumerable<T> constraints) where T : Constraint, IDisableable
         {
-            foreach (var con in constraints)
+            foreach (var constraint in constraints)
             {
-                context.EnableConstraint(con);
+                context.EnableConstraint(constraint);
             }
         }
 
