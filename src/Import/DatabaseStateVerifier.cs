@@ -3,7 +3,10 @@ using System.Collections.Generic;
 
 using BrareRio.DataAccess.Schema;
 using BrareRio.DatabaseVersioning.Library.Configuration;
+using BrareRio.DatabaseVersioning.Library.Utilities.Data;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data.Schema;
+using BrareRio.Utilities.Diagnostics.Tracing;
+using BrareRio.Utilities.Text.DynamicSubstitution;
 using Index = BrareRio.DataAccess.Schema.Index;
 
 namespace BrareRio.DatabaseVersioning.Library.Import
@@ -31,9 +34,9 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             TraceVerifyingDatabaseStateMessage();
 
             bool result = true;
-            using (new BrareRio.Utilities.Diagnostics.Tracing.TraceContext(this.Configuration.Tracer))
+            using (new TraceContext(this.Configuration.Tracer))
             {
-                using (BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context = this.Configuration.CreateDbContext())
+                using (DbContext context = this.Configuration.CreateDbContext())
                 {
                     if (!TryEnableIndexes(context))
                     {
@@ -55,7 +58,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             return result;
         }
 
-        private bool TryEnableAllConstraints(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context)
+        private bool TryEnableAllConstraints(DbContext context)
         {
             // Short-circuits: once a constraint kind fails, the later kinds are not tried in this
             // pass.
@@ -69,22 +72,22 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             }
         }
 
-        private bool TryEnableUniqueConstraints(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context)
+        private bool TryEnableUniqueConstraints(DbContext context)
         {
             IEnumerable<UniqueKey> constraints = context.GetUniqueConstraints();
-            return TryEnableConstraints<UniqueKey>(context, constraints);
+            return TryEnableConstraints(context, constraints);
         }
 
-        private bool TryEnableForeignKeyConstraints(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context)
+        private bool TryEnableForeignKeyConstraints(DbContext context)
         {
             IEnumerable<ForeignKey> constraints = context.GetForeignKeyConstraints();
-            return TryEnableConstraints<ForeignKey>(context, constraints);
+            return TryEnableConstraints(context, constraints);
         }
 
-        private bool TryEnableCheckConstraints(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context)
+        private bool TryEnableCheckConstraints(DbContext context)
         {
             IEnumerable<Check> constraints = context.GetCheckConstraints();
-            return TryEnableConstraints<Check>(context, constraints);
+            return TryEnableConstraints(context, constraints);
         }
 
         /// <summary>
@@ -92,12 +95,12 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// this kind stay as they are and are not logged. Any exception counts as failure and is
         /// not rethrown.
         /// </summary>
-        private bool TryEnableConstraints<T>(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context, IEnumerable<T> constraints)
+        private bool TryEnableConstraints<T>(DbContext context, IEnumerable<T> constraints)
             where T : Constraint, IDisableable
         {
             foreach (T constraint in constraints)
             {
-                if (((IDisableable)constraint).Enabled)
+                if (constraint.Enabled)
                 {
                     continue;
                 }
@@ -120,7 +123,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// <summary>
         /// Same rule as constraints: skip enabled ones, and stop on the first failure.
         /// </summary>
-        private bool TryEnableTriggers(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context)
+        private bool TryEnableTriggers(DbContext context)
         {
             IEnumerable<Trigger> triggers = context.GetTriggers();
             foreach (Trigger trigger in triggers)
@@ -145,7 +148,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// <summary>
         /// Stops on the first index that fails to enable, leaving the rest untouched.
         /// </summary>
-        private bool TryEnableIndexes(BrareRio.DatabaseVersioning.Library.Utilities.Data.DbContext context)
+        private bool TryEnableIndexes(DbContext context)
         {
             IEnumerable<Index> indexes = context.GetIndexes();
             foreach (Index index in indexes)
@@ -176,7 +179,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void TraceDisabledConstraintWarning(Constraint constraint)
         {
-            BrareRio.Utilities.Text.DynamicSubstitution.Embed.Into(
+            Embed.Into(
                 "Encountered disabled or untrusted constraint '#ConstraintName#' on table '#TableName#'.")
                 .Value("ConstraintName", constraint.Name)
                 .Value("TableName", constraint.TableName)
@@ -185,7 +188,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void TraceFailureEnablingConstraintError(Constraint constraint)
         {
-            BrareRio.Utilities.Text.DynamicSubstitution.Embed.Into(
+            Embed.Into(
                 "Failed to enable constraint '#ConstraintName#' on table '#TableName#'.")
                 .Value("ConstraintName", constraint.Name)
                 .Value("TableName", constraint.TableName)
@@ -194,7 +197,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void TraceDisabledTriggerWarning(Trigger trigger)
         {
-            BrareRio.Utilities.Text.DynamicSubstitution.Embed.Into(
+            Embed.Into(
                 "Encountered disabled trigger '#TriggerName#' on table '#TableName#'.")
                 .Value("TriggerName", trigger.Name)
                 .Value("TableName", trigger.TableName)
@@ -203,7 +206,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void TraceFailureEnablingTriggerError(Trigger trigger)
         {
-            BrareRio.Utilities.Text.DynamicSubstitution.Embed.Into(
+            Embed.Into(
                 "Failed to enable trigger '#TriggerName#' on table '#TableName#'.")
                 .Value("TriggerName", trigger.Name)
                 .Value("TableName", trigger.TableName)
@@ -212,7 +215,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void TraceDisabledIndexWarning(Index index)
         {
-            BrareRio.Utilities.Text.DynamicSubstitution.Embed.Into(
+            Embed.Into(
                 "Encountered disabled index '#IndexName#' on table '#TableName#'.")
                 .Value("IndexName", index.Name)
                 .Value("TableName", index.TableName)
@@ -221,7 +224,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private void TraceFailureEnablingIndexError(Index index)
         {
-            BrareRio.Utilities.Text.DynamicSubstitution.Embed.Into(
+            Embed.Into(
                 "Failed to enable index '#IndexName#' on table '#TableName#'.")
                 .Value("IndexName", index.Name)
                 .Value("TableName", index.TableName)

@@ -1,5 +1,6 @@
 using BrareRio.DatabaseVersioning.Library.DataSerialization;
 using BrareRio.DatabaseVersioning.Library.Utilities.Data;
+using BrareRio.DataAccess.Schema;
 using BrareRio.Utilities.Diagnostics.Tracing;
 using System;
 using System.Collections.Generic;
@@ -74,7 +75,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// The statement is guarded by IF NOT EXISTS on the primary key, so running the script
         /// twice does not insert the row twice.
         /// </summary>
-        private string CreateInsertStatement(BrareRio.DataAccess.Schema.Table table, Record record)
+        private string CreateInsertStatement(Table table, Record record)
         {
             var changedValues = GetChangedValues(record);
 
@@ -184,7 +185,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// fromRecord, the target row. Those equal the database row's keys because the rows were
         /// matched by key.
         /// </summary>
-        private string CreateUpdateStatement(BrareRio.DataAccess.Schema.Table table, Record fromRecord, IDictionary<string, string> updatedValues)
+        private string CreateUpdateStatement(Table table, Record fromRecord, IDictionary<string, string> updatedValues)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -267,7 +268,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// <summary>
         /// Removes a row by its primary key values only; the other columns are not checked.
         /// </summary>
-        private string CreateDeleteStatement(BrareRio.DataAccess.Schema.Table table, Record record)
+        private string CreateDeleteStatement(Table table, Record record)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("DELETE FROM [");

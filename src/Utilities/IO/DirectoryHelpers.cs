@@ -47,7 +47,7 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.IO
 			if (string.IsNullOrWhiteSpace(directory)) return directory;
 			var invalidCharacters = Path.GetInvalidFileNameChars();
 			directory =
-				invalidCharacters.Aggregate<char, string>(directory, (current, c) => current.Replace(c.ToString(), String.Empty));
+				invalidCharacters.Aggregate(directory, (current, c) => current.Replace(c.ToString(), String.Empty));
 			return directory;
 		}
 	}
