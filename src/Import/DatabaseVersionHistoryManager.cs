@@ -106,26 +106,17 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
             // The version columns are stored as zero-padded varchar, such as "01" or "0003", so
             // they are converted to int. A value that is not numeric throws here.
-            return result.AsEnumerable().Select(row => new {
-                    row,
-                    major = Convert.ToInt32(row["MajorReleaseNumber"])
-                }).Select(a => new {
-                    a.row,
-                    a.major,
-                    minor = Convert.ToInt32(a.row["MinorReleaseNumber"])
-                }).Select(a => new {
-                    a.row,
-                    a.major,
-                    a.minor,
-                    sequence = Convert.ToInt32(a.row["PointReleaseNumber"])
-                }).Select(a =>
-                new DatabaseVersionLogItem
-                {
-                    DatabaseVersionLogID = a.row.Field<int>("DatabaseVersionLogID"),
-                    Version = new DeltaScriptVersion(a.major, a.minor, a.sequence),
-                    InstallScript = a.row.Field<string>("InstallScript"),
-                    InstallDate = a.row.Field<DateTime>("InstallDate")
-                });
+            return from row in result.AsEnumerable()
+                   let major = Convert.ToInt32(row["MajorReleaseNumber"])
+                   let minor = Convert.ToInt32(row["MinorReleaseNumber"])
+                   let sequence = Convert.ToInt32(row["PointReleaseNumber"])
+                   select new DatabaseVersionLogItem
+                   {
+                       DatabaseVersionLogID = row.Field<int>("DatabaseVersionLogID"),
+                       Version = new DeltaScriptVersion(major, minor, sequence),
+                       InstallScript = row.Field<string>("InstallScript"),
+                       InstallDate = row.Field<DateTime>("InstallDate")
+                   };
         }
 
         /// <summary>
