@@ -97,8 +97,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
                 var connection = (Operation == ProjectOperation.Export || Operation == ProjectOperation.DataDiff)
                                     ? DataSourceConnector.SourceConnection
                                     : DataSourceConnector.TargetConnection;
-                var connString = connection.ConnectionString;
-                return connString;
+                return connection.ConnectionString;
             }
         }
 
@@ -248,8 +247,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             List<Pattern> patterns = GetApplicablePatterns(tableName);
             if (patterns.Count == 0) return null;
 
-            var tableConfig = new TableConfig(this, tableName, patterns, overrideSplit);
-            return tableConfig;
+            return new TableConfig(this, tableName, patterns, overrideSplit);
         }
 
         internal IEnumerable<InstallStep> GetPreInstallSteps()

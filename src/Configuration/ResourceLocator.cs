@@ -97,9 +97,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             {
                 // Lazy, unlocked creation; concurrent first calls may each build a service, and
                 // the last assignment is kept.
-                PluralizationService service = m_PluralizationService ??
-                                               (m_PluralizationService = CreatePluralizationService());
-                return service;
+                return m_PluralizationService ?? (m_PluralizationService = CreatePluralizationService());
             }
         }
 
@@ -108,8 +106,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             // The culture is fixed to en-US so that pluralized folder names do not depend on the
             // machine's culture.
             CultureInfo cultureInfo = CultureInfo.CreateSpecificCulture("en-US");
-            PluralizationService service = PluralizationService.CreateService(cultureInfo);
-            return service;
+            return PluralizationService.CreateService(cultureInfo);
         }
 
         public Tracer Tracer
@@ -179,22 +176,19 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             string directory = GetDataSourceDefinitionDirectory();
             string fileName = GetDataSourceDefinitionFileName(dataSource);
 
-            string path = Path.Combine(directory, fileName);
-            return path;
+            return Path.Combine(directory, fileName);
         }
 
         private string GetDataSourceDefinitionDirectory()
         {
-            string directory = Path.Combine(ApplicationDirectory, DataSourceDefinitionDirectoryName);
-            return directory;
+            return Path.Combine(ApplicationDirectory, DataSourceDefinitionDirectoryName);
         }
 
         private static string GetDataSourceDefinitionFileName(string dataSource)
         {
             dataSource.NotNullOrEmpty("dataSource");
 
-            string fileName = dataSource + "." + DataSourceDefinitionExtension;
-            return fileName;
+            return dataSource + "." + DataSourceDefinitionExtension;
         }
 
         public ComponentDefinition GetComponentDefinition(string dataSource, string component)
@@ -236,8 +230,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
 
             string directory = GetComponentDefinitionDirectory(dataSource);
             string fileName = GetComponentDefinitionFileName(component);
-            string path = Path.Combine(directory, fileName);
-            return path;
+            return Path.Combine(directory, fileName);
         }
 
         private string GetComponentDefinitionDirectory(string dataSource)
@@ -248,16 +241,14 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             // source, not under ApplicationDirectory. The two can differ when the application name
             // and the data source name differ.
             string applicationPath = ResolveApplicationPath(dataSource);
-            string directory = Path.Combine(applicationPath, ComponentDefinitionDirectoryName);
-            return directory;
+            return Path.Combine(applicationPath, ComponentDefinitionDirectoryName);
         }
 
         private static string GetComponentDefinitionFileName(string component)
         {
             component.NotNullOrEmpty("component");
 
-            string fileName = component + "." + ComponentDefinitionExtension;
-            return fileName;
+            return component + "." + ComponentDefinitionExtension;
         }
 
         public ComponentDefinition GetComponentDefinition(string dataSource, string component, string path)
@@ -288,8 +279,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
 
         private ComponentDefinition LoadComponentDefinition(string path)
         {
-            ComponentDefinition definition = XmlSerializationHelpers.LoadFrom<ComponentDefinition>(path);
-            return definition;
+            return XmlSerializationHelpers.LoadFrom<ComponentDefinition>(path);
         }
 
         private string ResolveComponentSnapshotRelativePath(Component component, Instance instance, ProjectOperation operation,
@@ -347,14 +337,12 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
             // Components\Tables\<instance>. Without instances it stays Components\Table.
             string componentPath = instances ? PluralizationService.Pluralize(component) : component;
 
-            string path = Path.Combine(directory, componentPath);
-            return path;
+            return Path.Combine(directory, componentPath);
         }
 
         private string GetComponentSnapshotDirectory()
         {
-            string path = Path.Combine(ApplicationDirectory, ComponentSnapshotDirectory);
-            return path;
+            return Path.Combine(ApplicationDirectory, ComponentSnapshotDirectory);
         }
 
         public IEnumerable<InstallStep> GetPostInstallSteps(Component component, Instance instance, ProjectOperation operation)
@@ -534,8 +522,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
 
         private static string GetDataSourceConnectorFileName(string dataSource)
         {
-            string fileName = string.Format("{0}.{1}", dataSource, DataSourceConnectorExtension);
-            return fileName;
+            return string.Format("{0}.{1}", dataSource, DataSourceConnectorExtension);
         }
 
         public string ResolveDataSourceConnectorPath(string path)
@@ -580,8 +567,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
         {
             path.NotNullOrEmpty("path");
 
-            bool appRooted = path.StartsWith(AppRootPrefix);
-            return appRooted;
+            return path.StartsWith(AppRootPrefix);
         }
 
         private static string AppRootPrefix
@@ -594,8 +580,7 @@ namespace BrareRio.DatabaseVersioning.Library.Configuration
         private static string GetAppRootDirectory()
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string path = Path.GetDirectoryName(assembly.Location);
-            return path;
+            return Path.GetDirectoryName(assembly.Location);
         }
 
         private static string NormalizePath(string path)

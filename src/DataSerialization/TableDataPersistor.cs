@@ -122,12 +122,10 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
         {
             if (this.FileType == TableDataPersistorFileType.JSON)
             {
-                TableDataSerializer serializer = JsonHelpers.Deserialize<TableDataSerializer>(file);
-                return serializer;
+                return JsonHelpers.Deserialize<TableDataSerializer>(file);
             }
 
-            TableDataSerializer serializerXml = XmlHelpers.Deserialize<TableDataSerializer>(file);
-            return serializerXml;
+            return XmlHelpers.Deserialize<TableDataSerializer>(file);
         }
 
         private void Serialize(TableDataSerializer serializer, string file)

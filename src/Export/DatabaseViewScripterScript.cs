@@ -21,8 +21,7 @@ namespace BrareRio.DatabaseVersioning.Library.Export
             string stubValue = GetStubDefinitionSelectClause(context);
 
             // Closing brackets are doubled so a name holding "]" stays one quoted identifier.
-            string sql = string.Format("CREATE VIEW [dbo].[{0}]\r\nAS\r\nSELECT {1}", Schema.Name.Replace("]", "]]"), stubValue);
-            return sql;
+            return string.Format("CREATE VIEW [dbo].[{0}]\r\nAS\r\nSELECT {1}", Schema.Name.Replace("]", "]]"), stubValue);
         }
 
         private string GetStubDefinitionSelectClause(DbContext context)

@@ -120,11 +120,9 @@ namespace BrareRio.DatabaseVersioning.Library.Export
         {
             // Format column name tokens and resolve table targets
 
-            string validatedStatement = StatementInterpolator.InterpolateStatementWithColumnNamesFromTable(
+            return StatementInterpolator.InterpolateStatementWithColumnNamesFromTable(
                 statement,
                 tableName);
-
-            return validatedStatement;
         }
 
         /// <summary>
@@ -264,27 +262,21 @@ namespace BrareRio.DatabaseVersioning.Library.Export
             // Some validation / common sense usage standards here, a touch long-winded for exception messages.
             if (string.IsNullOrWhiteSpace(statement))
             {
-                var exception = new ArgumentNullException(nameof(statement),
+                throw new ArgumentNullException(nameof(statement),
                     @"Argument 'statement' cannot be null or empty, please check your component definition.");
-
-                throw exception;
             }
 
             if (string.IsNullOrWhiteSpace(tableName))
             {
-                var exception = new ArgumentNullException(nameof(tableName),
+                throw new ArgumentNullException(nameof(tableName),
                     @"Argument 'tableName' cannot be null or empty, please check your component definition.");
-
-                throw exception;
             }
 
             // Replaces !col! or ![col]! with [table].[col]. For example, with table T, "!Id!"
             // becomes "[T].[Id]".
             var regex = new System.Text.RegularExpressions.Regex(@"!(?<colName>[\w\.\:\-]*)!|!\[(?<colName>[^\]\[]*)\]!");            
 
-            string validatedStatement = regex.Replace(statement, "[" + tableName + "].[${colName}]");
-
-            return validatedStatement;
+            return regex.Replace(statement, "[" + tableName + "].[${colName}]");
         }        
     }
 }

@@ -145,13 +145,11 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private DatabaseVersionLogItem CreateLogItem(string file)
         {
-            var deltaLogItem = new DatabaseVersionLogItem {
+            return new DatabaseVersionLogItem {
                 Version = GetVersionFromFileName(file),
                 InstallScript = file,
                 Description = GetDescription(file)
             };
-
-            return deltaLogItem;
         }
 
         /// <summary>
@@ -174,9 +172,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             var minor = Convert.ToInt32(fileNamePieces[1]);
             var sequence = Convert.ToInt32(fileNamePieces[2]);
 
-            var version = new DeltaScriptVersion(major, minor, sequence);
-
-            return version;
+            return new DeltaScriptVersion(major, minor, sequence);
         }
 
         // Grabs all comments at the top of the script file, including the -- indicators.

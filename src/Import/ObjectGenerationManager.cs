@@ -87,8 +87,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         private static IList<string> GetObjectFiles(string path)
         {
             var pattern = FileHelpers.GetPatternByExtension(Extension);
-            var files = Directory.GetFiles(path, pattern);
-            return files;
+            return Directory.GetFiles(path, pattern);
         }
 
         private void HandleDroppingObjects(DbContext context)

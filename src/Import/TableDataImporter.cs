@@ -315,8 +315,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             // The statements are separated by newlines and sent as one batch, so one failure
             // rejects the whole group.
             batch.ForEach(statement => builder.AppendLine(statement.SqlStatement));
-            var statementToEncode = builder.ToString();
-            return statementToEncode;
+            return builder.ToString();
         }
 
         private TableDataDeltaScript DeltaScript
@@ -551,8 +550,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                     RecordStateColumnName,
                     (int)RecordState.Dirty);
 
-            var script = @sqlStatements.ToString();
-            return script;
+            return sqlStatements.ToString();
         }
 
         private string CreateInsertScript(IEnumerable<ColumnValue> columns, IEnumerable<ColumnValue> conditions)
@@ -607,16 +605,14 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             var columnList = columns.ToList();
             var columnIdentifiers = ToIdentifierListSql(columnList);
             var columnValues = ToLiteralValueListSql(columnList);
-            var batchStatement = string.Format(@"INSERT INTO [{0}] ({1}) VALUES ({2})", TableData.TableName, columnIdentifiers, columnValues);
-            return batchStatement;
+            return string.Format(@"INSERT INTO [{0}] ({1}) VALUES ({2})", TableData.TableName, columnIdentifiers, columnValues);
         }
 
         private string CreateUpdateStatement(IEnumerable<ColumnValue> columns, IEnumerable<ColumnValue> conditions)
         {
             var columnEqualityList = ToSetExpressionListSql(columns);
             var columnList = ToSearchConditionListSql(conditions);
-            var updateStatement = string.Format(@"UPDATE [{0}] SET {1} WHERE {2}", TableData.TableName, columnEqualityList, columnList);
-            return updateStatement;
+            return string.Format(@"UPDATE [{0}] SET {1} WHERE {2}", TableData.TableName, columnEqualityList, columnList);
         }
 
         private static string ToLiteralValueListSql(IEnumerable<ColumnValue> columns)
@@ -658,7 +654,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
 
         private ColumnSpec CreateColumnSpec(Table table, string name)
         {
-            var columnSpec = new ColumnSpec
+            return new ColumnSpec
             {
                 InsertValue = IsInsertColumn(table, name),
                 UniqueColumn = IsUniqueKeyColumn(name),
@@ -667,8 +663,6 @@ namespace BrareRio.DatabaseVersioning.Library.Import
                 ConditionalValue = IsSearchCondition(table, name),
                 RandomValueSQL = IsUniqueKeyColumn(name) ? GetRandomValueStatement(table, name) : ""
             };
-
-            return columnSpec;
         }
 
         private string GetRandomValueStatement(Table table, string name)
@@ -747,21 +741,17 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// </summary>
         private void TraceTableDeltaCountDebug(string table, int deltas)
         {
-            var message = 
-                Embed.Into("#TableName# (#Deltas# deltas)")
-                    .Value("TableName", table)
-                    .Value("Deltas", deltas);
-
-            message.Emit(Tracer.Debug);
+            Embed.Into("#TableName# (#Deltas# deltas)")
+                .Value("TableName", table)
+                .Value("Deltas", deltas)
+                .Emit(Tracer.Debug);
         }
 
         private void TraceDeltasRemainingDebug(int deltas)
         {
-            var message =
-                Embed.Into("#Deltas# deltas remaining)")
-                    .Value("Deltas", deltas);
-
-            message.Emit(Tracer.Debug);
+            Embed.Into("#Deltas# deltas remaining)")
+                .Value("Deltas", deltas)
+                .Emit(Tracer.Debug);
         }
 
         private static InvalidOperationException NewMissingPrimaryKeyColumnsException(string table)
@@ -826,12 +816,10 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             {
                 // This divides executed by total, so 1000 of 2500 prints as 40.00 %.
                 var percentage = ((double)executed / total);
-                var message = 
-                    Embed.Into("Executed #Count# (#Percentage#) deltas.")
-                        .Value("Count", executed)
-                        .Value("Percentage", percentage.ToString("P"));
-
-                message.Emit(Tracer.Debug);
+                Embed.Into("Executed #Count# (#Percentage#) deltas.")
+                    .Value("Count", executed)
+                    .Value("Percentage", percentage.ToString("P"))
+                    .Emit(Tracer.Debug);
             }
 
             private int m_Executed;

@@ -154,8 +154,7 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data
                 // Asks for half the column length in random bytes; for a length of 10 that is 5
                 // bytes and a remainder of 0, and the remainder is not used.
                 var quotient = Math.DivRem(column.Length, 2, out charsWithinOneByte);
-                var encodedText = $"CAST(CAST(CRYPT_GEN_RANDOM({quotient}) as int) as {column.DatabaseDataType}({column.Length}))";
-                return encodedText;
+                return $"CAST(CAST(CRYPT_GEN_RANDOM({quotient}) as int) as {column.DatabaseDataType}({column.Length}))";
             }
             if (column.IsCurrencyData)
             {

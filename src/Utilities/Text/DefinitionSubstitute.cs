@@ -47,8 +47,7 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Text
 
 			// Replacements are applied one after another, so later ones see the output of earlier
 			// ones.
-			string processedString = searchesToTry.Aggregate(objectDefinition, (current, replacement) => replacement.search.Replace(current, replacement.replaceString));
-			return processedString;
+			return searchesToTry.Aggregate(objectDefinition, (current, replacement) => replacement.search.Replace(current, replacement.replaceString));
 		}
 	}
 }
