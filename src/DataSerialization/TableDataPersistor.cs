@@ -147,20 +147,20 @@ namespace BrareRio.DatabaseVersioning.Library.DataSerialization
             this.Save(table, "", "");
         }
 
-        public void Save(TableDataSerializer table, string basedirectory, string subdirectory)
+        public void Save(TableDataSerializer table, string baseDirectory, string subdirectory)
         {
             // Throws DirectoryNotFoundException if the Data folder is missing; subfolders, by
             // contrast, are created on demand.
             AssertDataDirectoryExists();
             // A subfolder is used only when both names are given; otherwise the file goes directly
             // in the Data folder.
-            if (!string.IsNullOrEmpty(basedirectory) && !string.IsNullOrEmpty(subdirectory))
+            if (!string.IsNullOrEmpty(baseDirectory) && !string.IsNullOrEmpty(subdirectory))
             {
-                // The 'subdirectory' and 'basedirectory' can contain characters that are not valid in directory names.
-                basedirectory = DirectoryHelpers.CleanForDirectoryName(basedirectory);
+                // The 'subdirectory' and 'baseDirectory' can contain characters that are not valid in directory names.
+                baseDirectory = DirectoryHelpers.CleanForDirectoryName(baseDirectory);
                 subdirectory = DirectoryHelpers.CleanForDirectoryName(subdirectory);
 
-                subdirectory = Path.Combine(basedirectory, subdirectory);
+                subdirectory = Path.Combine(baseDirectory, subdirectory);
                 CreateSubdirectory(subdirectory);
             }
             else

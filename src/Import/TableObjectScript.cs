@@ -164,11 +164,11 @@ namespace BrareRio.DatabaseVersioning.Library.Import
             while (reader.Peek() != -1)
             {
                 string line = reader.ReadLine();
-                // The match ignores case, but ParseTablename assumes the line begins with "CREATE
+                // The match ignores case, but ParseTableName assumes the line begins with "CREATE
                 // TABLE ".
                 if (line.ToUpper().Contains("CREATE TABLE"))
                 {
-                    ParseTablename(line);
+                    ParseTableName(line);
                     CaptureCreateTableStatement(line, reader);
                     CaptureConstraints(reader);
                 }
@@ -221,7 +221,7 @@ namespace BrareRio.DatabaseVersioning.Library.Import
         /// Takes the text after "CREATE TABLE " and drops the last character. For example, "CREATE
         /// TABLE [dbo].[A](" gives "[dbo].[A]".
         /// </summary>
-        private void ParseTablename(string line)
+        private void ParseTableName(string line)
         {
             int start = "CREATE TABLE ".Length;
             var lengthTail = line.Length - start - 1;

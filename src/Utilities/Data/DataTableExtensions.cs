@@ -41,11 +41,9 @@ namespace BrareRio.DatabaseVersioning.Library.Utilities.Data
 		{
 			AssertAtLeastOneColumn(dataTable);
 
-		   var results = dataTable
-			   .AsEnumerable()
-			   .Select(row => row.Field<T>(0));
-
-		    return results;
+			return dataTable
+				.AsEnumerable()
+				.Select(row => row.Field<T>(0));
 		}
 
 		private static void AssertAtLeastOneRow(DataTable dataTable)
